@@ -1,0 +1,96 @@
+using System;
+using Extensibility;
+using System.Windows.Forms;
+using Microsoft.Office.Core;
+using Microsoft.Win32;
+using System.Resources;
+using Redemption;
+using Meldedex.Threading;
+using Outlook = Microsoft.Office.Interop.Outlook;
+using Office = Microsoft.Office.Core;
+
+namespace Galvotro
+{
+    public class ExplorerSink
+    {
+        public Outlook.Explorer explorer;
+        EventListener listener;
+        public ExplorerSink(Outlook.Explorer explorer, EventListener listener)
+        {
+            this.explorer = explorer;
+            this.listener = listener;
+        }
+        public void Explorer_Close()
+        {
+            // Passes itself so the listener can tell which window's sink closed.
+            listener.Explorer_Close(this);
+        }
+
+    }
+
+    public class InspectorSink
+    {
+        public Outlook.Inspector inspector;
+        EventListener listener;
+        public InspectorSink(Outlook.Inspector inspector, EventListener listener)
+        {
+            this.inspector = inspector;
+            this.listener = listener;
+        }
+        public void Inspector_Close()
+        {
+            listener.Inspector_Close(this);
+        }
+        public void DeleteToolbar(string name)
+        {
+            // Any exception from the lookup or the delete is swallowed, so this never throws; a
+            // null bar is skipped.
+            try
+            {
+                Office.CommandBar theBar = inspector.CommandBars[name];
+                if (theBar != null)
+                {
+                    theBar.Delete();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    public class EventListener
+    {
+
+        // Variables used to handle shutdown.
+        Outlook.Application application;
+        Outlook.Explorers explorers;
+        Outlook.Inspectors inspectors;
+        System.Collections.ArrayList eventSinks;
+        
+        // First we create a definition that matches the signature of the method we want to call for shutdown processing;
+        public delegate void Shutdown();
+        
+        // Next we instantiate a delegate of that type.
+        Shutdown shutdownHandlerDelegate;
+
+        private void HandleShutdown() {
+            Connect.logMessage("EventListener.HandleShutdown being called");
+            application = null;
+            explorers = null;
+            inspectors = null;
+            // Cleared before being dropped so the list no longer holds the sinks or the window
+            // objects they reference.
+            eventSinks.Clear();
+            eventSinks = null;
+            
+            // References are dropped first so this collection can finalize their runtime callable
+            // wrappers, releasing the client's COM objects before the shutdown handler runs.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            shutdownHandlerDelegate();
+        }
+    }
+
+}
