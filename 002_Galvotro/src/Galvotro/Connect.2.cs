@@ -74,6 +74,87 @@ namespace Galvotro
         // Next we instantiate a delegate of that type.
         Shutdown shutdownHandlerDelegate;
 
+        public EventListener(Outlook.Application application, Shutdown shutdownHandler)
+        {
+            this.application = application;
+            this.shutdownHandlerDelegate = shutdownHandler;
+            explorers = application.Explorers;
+            inspectors = application.Inspectors;
+            eventSinks = new System.Collections.ArrayList();
+
+            // every window open now gets a sink, and every window opened later gets one from the
+            // NewExplorer/NewInspector events
+            foreach (Outlook.Explorer explorer in explorers)
+            {
+                AddExplorerSink(explorer);
+            }
+            foreach (Outlook.Inspector inspector in inspectors)
+            {
+                AddInspectorSink(inspector);
+            }
+            explorers.NewExplorer += new Outlook.ExplorersEvents_NewExplorerEventHandler(AddExplorerSink);
+            inspectors.NewInspector += new Outlook.InspectorsEvents_NewInspectorEventHandler(AddInspectorSink);
+        }
+
+        private void AddExplorerSink(Outlook.Explorer explorer)
+        {
+            ExplorerSink sink = new ExplorerSink(explorer, this);
+            ((Outlook.ExplorerEvents_10_Event)explorer).Close += new Outlook.ExplorerEvents_10_CloseEventHandler(sink.Explorer_Close);
+            eventSinks.Add(sink);
+        }
+
+        private void AddInspectorSink(Outlook.Inspector inspector)
+        {
+            InspectorSink sink = new InspectorSink(inspector, this);
+            ((Outlook.InspectorEvents_10_Event)inspector).Close += new Outlook.InspectorEvents_10_CloseEventHandler(sink.Inspector_Close);
+            eventSinks.Add(sink);
+        }
+
+        public void Explorer_Close(ExplorerSink sink)
+        {
+            Connect.logMessage("EventListener.Explorer_Close");
+            try
+            {
+                ((Outlook.ExplorerEvents_10_Event)sink.explorer).Close -= new Outlook.ExplorerEvents_10_CloseEventHandler(sink.Explorer_Close);
+            }
+            catch (Exception ex)
+            {
+                Connect.logMessage("EventListener.Explorer_Close: " + ex);
+            }
+            sink.explorer = null;
+            RemoveSink(sink);
+        }
+
+        public void Inspector_Close(InspectorSink sink)
+        {
+            Connect.logMessage("EventListener.Inspector_Close");
+            sink.DeleteToolbar(PostTypeToolbar.ItemName);
+            sink.DeleteToolbar(PostTaskToolbar.ItemName);
+            sink.DeleteToolbar(TaskToolbar.ItemName);
+            try
+            {
+                ((Outlook.InspectorEvents_10_Event)sink.inspector).Close -= new Outlook.InspectorEvents_10_CloseEventHandler(sink.Inspector_Close);
+            }
+            catch (Exception ex)
+            {
+                Connect.logMessage("EventListener.Inspector_Close: " + ex);
+            }
+            sink.inspector = null;
+            RemoveSink(sink);
+        }
+
+        // Drops the sink; once the last window is gone, stops watching for new ones and shuts down.
+        private void RemoveSink(object sink)
+        {
+            eventSinks.Remove(sink);
+            if (eventSinks.Count == 0)
+            {
+                explorers.NewExplorer -= new Outlook.ExplorersEvents_NewExplorerEventHandler(AddExplorerSink);
+                inspectors.NewInspector -= new Outlook.InspectorsEvents_NewInspectorEventHandler(AddInspectorSink);
+                HandleShutdown();
+            }
+        }
+
         private void HandleShutdown() {
             Connect.logMessage("EventListener.HandleShutdown being called");
             application = null;

@@ -291,6 +291,107 @@ namespace Galvotro
 		{
 			logMessage("OnAddInsUpdate");
 		}
+
+		/// <summary>
+		///		Implements the OnStartupComplete method of the IDTExtensibility2 interface.
+		///		Receives notification that the host application has completed loading.
+		/// </summary>
+		/// <param term='custom'>
+		///		Array of parameters that are host application specific.
+		/// </param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnStartupComplete(ref System.Array custom)
+		{
+			// OnConnection returned early because no window was open, so there is nothing to start
+			if (myShutdownSemaphore == null)
+				return;
+
+			logMessage("+++OnStartupComplete entry");
+			olNS = App.GetNamespace("MAPI");
+			LicenseReg = new LicenseRegistration();
+
+			DbDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + "Galvotro" + Path.DirectorySeparatorChar;
+			try
+			{
+				// does nothing when the directory exists
+				Directory.CreateDirectory(DbDirectory);
+			}
+			catch (System.Exception ex)
+			{
+				logMessage("OnStartupComplete: creating " + DbDirectory + ": " + ex);
+			}
+			InitializeGalvotroDatabase();
+
+			try
+			{
+				// the flags OptionsPropertyPage.Apply stores
+				gbLogEnabled = db.GetConfigInfoFlag("LogEnabled", false);
+				gbTrackItemImportance = db.GetConfigInfoFlag("TrackImportance", true);
+				gbTrackItemUnread = db.GetConfigInfoFlag("TrackUnread", true);
+			}
+			catch (System.Exception ex)
+			{
+				logMessage("OnStartupComplete: reading options: " + ex);
+			}
+
+			ShowLicenseStatus();
+
+			logMessage("OnStartupComplete: initializing toolbars, item events, folders and views");
+			GalvotroToolbar.Initialize(DbDirectory);
+			ItemEventHandler.Initialize();
+			AddScratchPadFolder();
+			AddSpecialSearchFolders();
+			AddGalvotroTaskView();
+			AddActiveTasksView();
+			AddGalvotroPostView();
+			AddFolderEventHandlers();
+			db.StartPendingUpdateThread();
+
+			try
+			{
+				Inspectors.NewInspector += new Outlook.InspectorsEvents_NewInspectorEventHandler(Inspectors_NewInspector);
+				Explorers.NewExplorer += new Outlook.ExplorersEvents_NewExplorerEventHandler(Explorers_NewExplorer);
+				App.OptionsPagesAdd += new Outlook.ApplicationEvents_11_OptionsPagesAddEventHandler(addPropertyPage);
+				olNS.OptionsPagesAdd += new Outlook.NameSpaceEvents_OptionsPagesAddEventHandler(olNS_OptionsPagesAdd);
+				appSync = (Outlook.SyncObjectClass) olNS.SyncObjects[1];
+				appSync.SyncStart += new Outlook.SyncObjectEvents_SyncStartEventHandler(Sync_Start);
+				appSync.SyncEnd += new Outlook.SyncObjectEvents_SyncEndEventHandler(Sync_End);
+				appSync.OnError += new Outlook.SyncObjectEvents_OnErrorEventHandler(Sync_OnError);
+			}
+			catch (System.Exception ex)
+			{
+				logMessage("OnStartupComplete: adding event handlers: " + ex);
+			}
+
+			// the explorers opened later get theirs from Explorers_NewExplorer
+			foreach (Outlook.Explorer explorer in Explorers)
+			{
+				try
+				{
+					new ExplorerEventHandler(explorer, this);
+				}
+				catch (System.Exception ex)
+				{
+					logMessage("OnStartupComplete: ExplorerEventHandler: " + ex);
+				}
+			}
+
+			try
+			{
+				Office.CommandBarPopup helpMenu = App.ActiveExplorer().CommandBars.ActiveMenuBar.FindControl(Office.MsoControlType.msoControlPopup, 30010, Missing.Value, Missing.Value, Missing.Value) as Office.CommandBarPopup;
+				galvotroHelpButton = helpMenu.Controls.Add(Office.MsoControlType.msoControlButton, Missing.Value, Missing.Value, Missing.Value, true) as Office.CommandBarButton;
+				galvotroHelpButton.Caption = "Galvotro Help";
+				galvotroHelpButton.Click += new Office._CommandBarButtonEvents_ClickEventHandler(galvotroHelp_Click);
+				aboutGalvotroButton = helpMenu.Controls.Add(Office.MsoControlType.msoControlButton, Missing.Value, Missing.Value, Missing.Value, true) as Office.CommandBarButton;
+				aboutGalvotroButton.Caption = "About Galvotro";
+				aboutGalvotroButton.Click += new Office._CommandBarButtonEvents_ClickEventHandler(aboutGalvotro_Click);
+			}
+			catch (System.Exception ex)
+			{
+				logMessage("OnStartupComplete: adding Help menu items: " + ex);
+			}
+			logMessage("---OnStartupComplete exit");
+		}
         #endregion
 
         #region Protected Methods
@@ -376,7 +477,9 @@ namespace Galvotro
         }
         public static void ReleaseComObject(object obj, string info)
         {
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+            // Only real COM objects have a runtime callable wrapper to release.
+            if (System.Runtime.InteropServices.Marshal.IsComObject(obj))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
         }
 
         #endregion
@@ -809,6 +912,85 @@ namespace Galvotro
             myShutdownSemaphore.AddOne();
             // clean up FolderEventHandler
             FolderEventHandler.Shutdown();
+        }
+
+        /// <summary>
+        /// Ends in the main thread what OnStartupComplete began. FolderEventHandler is shut down
+        /// by myShutdownSignal.
+        /// </summary>
+        private void myShutdown()
+        {
+            logMessage("+++myShutdown entry");
+            try
+            {
+                Inspectors.NewInspector -= new Outlook.InspectorsEvents_NewInspectorEventHandler(Inspectors_NewInspector);
+                Explorers.NewExplorer -= new Outlook.ExplorersEvents_NewExplorerEventHandler(Explorers_NewExplorer);
+                App.OptionsPagesAdd -= new Outlook.ApplicationEvents_11_OptionsPagesAddEventHandler(addPropertyPage);
+                olNS.OptionsPagesAdd -= new Outlook.NameSpaceEvents_OptionsPagesAddEventHandler(olNS_OptionsPagesAdd);
+            }
+            catch (System.Exception ex)
+            {
+                logMessage("myShutdown: removing event handlers: " + ex);
+            }
+            try
+            {
+                appSync.SyncStart -= new Outlook.SyncObjectEvents_SyncStartEventHandler(Sync_Start);
+                appSync.SyncEnd -= new Outlook.SyncObjectEvents_SyncEndEventHandler(Sync_End);
+                appSync.OnError -= new Outlook.SyncObjectEvents_OnErrorEventHandler(Sync_OnError);
+            }
+            catch (System.Exception ex)
+            {
+                logMessage("myShutdown: removing sync handlers: " + ex);
+            }
+            try
+            {
+                galvotroHelpButton.Click -= new Office._CommandBarButtonEvents_ClickEventHandler(galvotroHelp_Click);
+                galvotroHelpButton.Delete(true);
+                aboutGalvotroButton.Click -= new Office._CommandBarButtonEvents_ClickEventHandler(aboutGalvotro_Click);
+                aboutGalvotroButton.Delete(true);
+            }
+            catch (System.Exception ex)
+            {
+                logMessage("myShutdown: removing Help menu items: " + ex);
+            }
+            try
+            {
+                GalvotroToolbar.Shutdown();
+            }
+            catch (System.Exception ex)
+            {
+                logMessage("myShutdown: GalvotroToolbar.Shutdown: " + ex);
+            }
+            try
+            {
+                ItemEventHandler.Shutdown();
+            }
+            catch (System.Exception ex)
+            {
+                logMessage("myShutdown: ItemEventHandler.Shutdown: " + ex);
+            }
+            try
+            {
+                db.Shutdown();
+            }
+            catch (System.Exception ex)
+            {
+                logMessage("myShutdown: db.Shutdown: " + ex);
+            }
+
+            galvotroHelpButton = null;
+            aboutGalvotroButton = null;
+            appSync = null;
+            eventListener = null;
+            LicenseReg = null;
+            db = null;
+            olNS = null;
+            Inspectors = null;
+            Explorers = null;
+            App = null;
+            applicationObject = null;
+            addInInstance = null;
+            logMessage("---myShutdown exit");
         }
 
         private void Sync_Start()

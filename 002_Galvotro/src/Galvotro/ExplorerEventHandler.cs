@@ -10,7 +10,6 @@ using Redemption;
 
 using GalvotroControls;
 
-using LicenseRegistration;
 using WinComms;
 
 namespace Galvotro 
@@ -44,6 +43,22 @@ namespace Galvotro
 		private LicenseRegistration.LicenseStatus userLicenseState;
 		#endregion
 
+		public ExplorerEventHandler(Explorer explorer, Connect parentConnect)
+		{
+			this.explorer = explorer;
+			_parentConnect = parentConnect;
+			guid = System.Guid.NewGuid().ToString();
+			explorerButtonLock = new Mutex();
+			if (references == null)
+				references = new ArrayList();
+			references.Add(this);
+			userLicenseState = _parentConnect.LicenseReg.getLicense();
+			((ExplorerEvents_10_Event)explorer).SelectionChange += new ExplorerEvents_10_SelectionChangeEventHandler(explorerEvents_SelectionChange);
+			((ExplorerEvents_10_Event)explorer).Activate += new ExplorerEvents_10_ActivateEventHandler(explorerEvents_Activate);
+			((ExplorerEvents_10_Event)explorer).Close += new ExplorerEvents_10_CloseEventHandler(explorerEvents_Close);
+			AddToolbarToExplorer();
+		}
+
 		#region Event handlers
 		/// <summary>
 		/// Called when the selection changed
@@ -68,6 +83,11 @@ namespace Galvotro
 				{
 					newItemList.Add(item);
 				}
+			}
+			// A single selected task sets the face of the Do Task button from its status.
+			if (explorer.Selection.Count == 1 && explorer.Selection[1] is TaskItem)
+			{
+				SetTaskStatus((explorer.Selection[1] as TaskItem).Status);
 			}
 
 			
@@ -104,6 +124,52 @@ namespace Galvotro
 				RemoveToolbarFromExplorer();
 			}
 			AddToolbarToExplorer();
+		}
+
+		private void AddToolbarToExplorer()
+		{
+			explorerButtonLock.WaitOne();
+			try
+			{
+				if (commandBarHandler == null)
+				{
+					commandBarHandler = new CommandBarHandler(explorer.CommandBars, "GalvotroBar");
+					// A valid licence (trial or purchased) gets the working buttons; everyone but a
+					// purchaser gets the button that registers a licence.
+					if (userLicenseState == LicenseRegistration.LicenseStatus.Trial || userLicenseState == LicenseRegistration.LicenseStatus.Purchased)
+					{
+						OutlookInfo oi = new OutlookInfo();
+						commandBarHandler.AddButton("Goto", "Goto"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(gotoButton_Click));
+						commandBarHandler.AddButton("ScratchPad", "ScratchPad"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(scrpadButton_Click));
+						commandBarHandler.AddButton("IM", "IM"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(imButton_Click));
+						commandBarHandler.AddButton("New Post", "NewPost"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(newPostInFolder_Click));
+						commandBarHandler.AddButton("Mail in Folder", "MailInFolder"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(mailInFolderButton_Click));
+						commandBarHandler.AddButton("View Post", "ViewPost"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(viewPostButton_Click));
+						// Not "LinkTask": that tag would hold "Task"+guid, which SetTaskStatus looks for.
+						commandBarHandler.AddButton("Link Task", "TaskLink"+guid, oi.TaskFaceID, new _CommandBarButtonEvents_ClickEventHandler(taskLinkButton_Click));
+						commandBarHandler.AddButton("Galvotro", "Galvotro"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(galvotroButton_Click));
+						commandBarHandler.AddButton("Mailstream", "Mailstream"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(mailstreamButton_Click));
+						commandBarHandler.AddButton("Do Task", "Task"+guid, Connect.faceForTask, new _CommandBarButtonEvents_ClickEventHandler(doTaskButton_Click));
+						vacButton = commandBarHandler.AddButton("Start Vacuum", "Vacuum"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(doVacuumButton_Click));
+						// Shows the vacuum's progress; hidden until a vacuum runs.
+						vacProgress = commandBarHandler.AddButton("Working...", "VacProgress"+guid, 0, null);
+						vacProgress.Visible = false;
+						commandBarHandler.AddButton("Help", "Help"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(doHelpButton_Click));
+					}
+					if (userLicenseState != LicenseRegistration.LicenseStatus.Purchased)
+					{
+						commandBarHandler.AddButton("Register License", "License"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(licenseRegstry_Click));
+					}
+				}
+			}
+			catch (System.Exception e)
+			{
+				Connect.logMessage("ExplorerEventHandler.AddToolbarToExplorer: "+e);
+			}
+			finally
+			{
+				explorerButtonLock.ReleaseMutex();
+			}
 		}
 
 		private void RemoveToolbarFromExplorer()
@@ -198,7 +264,7 @@ namespace Galvotro
 				MAPIFolder folder = explorer.CurrentFolder;
 				PostItem item = (PostItem)folder.Items.Add(OlItemType.olPostItem);
 			
-				ItemDatabase.SetOutlookProperty(item, "PostType", "Instant Message", true);
+				ItemDatabase.SetOutlookProperty(item, "PostType", "Instant Message", true, Type.Missing);
 			
 				// The loop starts at index 2, so the first two lines of the captured transcript
 				// are left out of the post body. For example, five lines copy lines 2 to 4.
@@ -524,7 +590,7 @@ namespace Galvotro
 							Connect.logMessage("DoTask: found itemid on new post(and deleting) = " + itemguid);
 							ItemDatabase.SetItemHeader(dolink, "x-galvotro-itemid", "");
 						}
-						ItemDatabase.SetOutlookProperty(dolink, "PostType", postCategory, true);
+						ItemDatabase.SetOutlookProperty(dolink, "PostType", postCategory, true, Type.Missing);
 
 						if (item is PostItem) {
 							(dolink as PostItem).Subject =  (item as PostItem).Subject;
@@ -693,6 +759,15 @@ namespace Galvotro
 		private void explorerEvents_Activate()
 		{
 			UpdateToolbarButtons();
+		}
+
+		private void explorerEvents_Close()
+		{
+			RemoveToolbarFromExplorer();
+			((ExplorerEvents_10_Event)explorer).SelectionChange -= new ExplorerEvents_10_SelectionChangeEventHandler(explorerEvents_SelectionChange);
+			((ExplorerEvents_10_Event)explorer).Activate -= new ExplorerEvents_10_ActivateEventHandler(explorerEvents_Activate);
+			((ExplorerEvents_10_Event)explorer).Close -= new ExplorerEvents_10_CloseEventHandler(explorerEvents_Close);
+			references.Remove(this);
 		}
 
 		

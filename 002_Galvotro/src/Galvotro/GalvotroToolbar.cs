@@ -148,6 +148,67 @@ namespace Galvotro {
 		}
 
 		/// <summary>
+		/// Attaches this toolbar to its inspector: hooks the item's events and puts up the sub-toolbars
+		/// </summary>
+		/// <param name="inspector">The inspector which will own this toolbar</param>
+		public void Add( Outlook.Inspector inspector ) {
+			Connect.logMessage( "+++GalvotroToolbar.Add() entry" );
+			this.inspector = inspector;
+			SetItem( inspector.CurrentItem );
+
+			if (Item != null) {
+				Item.Open += new Outlook.ItemEvents_OpenEventHandler( Item_Open );
+				Item.Write += new Outlook.ItemEvents_WriteEventHandler( Item_Write );
+				Item.Close += new Outlook.ItemEvents_CloseEventHandler( Item_Close );
+				Item.BeforeCheckNames += new Outlook.ItemEvents_BeforeCheckNamesEventHandler( Item_BeforeCheckNames );
+				Item.Send += new Outlook.ItemEvents_SendEventHandler( Item_Send );
+			}
+
+			if (postTypeToolbar != null)
+				postTypeToolbar.Add( inspector, this );
+			if (postTaskToolbar != null)
+				postTaskToolbar.Add( inspector, this );
+			if (taskToolbar != null)
+				taskToolbar.Add( inspector, this );
+
+			toolbarsInUse.Add( this );
+			Connect.logMessage( "---GalvotroToolbar.Add() exit" );
+		}
+
+		/// <summary>
+		/// Undoes Add: unhooks the item's events, disposes the sub-toolbars and stops tracking this toolbar
+		/// </summary>
+		public void Dispose( ) {
+			Connect.logMessage( "+++GalvotroToolbar.Dispose() entry" );
+			if (Item != null) {
+				Item.Open -= new Outlook.ItemEvents_OpenEventHandler( Item_Open );
+				Item.Write -= new Outlook.ItemEvents_WriteEventHandler( Item_Write );
+				Item.Close -= new Outlook.ItemEvents_CloseEventHandler( Item_Close );
+				Item.BeforeCheckNames -= new Outlook.ItemEvents_BeforeCheckNamesEventHandler( Item_BeforeCheckNames );
+				Item.Send -= new Outlook.ItemEvents_SendEventHandler( Item_Send );
+			}
+
+			if (postTypeToolbar != null) {
+				postTypeToolbar.Dispose( );
+				postTypeToolbar = null;
+			}
+			if (postTaskToolbar != null) {
+				postTaskToolbar.Dispose( );
+				postTaskToolbar = null;
+			}
+			if (taskToolbar != null) {
+				taskToolbar.Dispose( );
+				taskToolbar = null;
+			}
+
+			if (toolbarsInUse != null)
+				toolbarsInUse.Remove( this );
+			Item = null;
+			inspector = null;
+			Connect.logMessage( "---GalvotroToolbar.Dispose() exit" );
+		}
+
+		/// <summary>
 		/// Called by Outlook when a Post is opened and displayed
 		/// </summary>
 		/// <param name="Cancel">Whether or not the open process was cancelled</param>

@@ -1904,6 +1904,24 @@ namespace Galvotro
         /// <returns></returns>
         public bool SetTaskInProgress(TaskItem task, bool force)
         {
+            // A completed task is only reopened when forced.
+            if (task.Status == OlTaskStatus.olTaskComplete && !force)
+            {
+                return false;
+            }
+
+            try
+            {
+                task.Status = OlTaskStatus.olTaskInProgress;
+                task.StartDate = DateTime.Now;
+                task.Save();
+            }
+            catch (Exception e)
+            {
+                Connect.logMessage("ItemDatabase.SetTaskInProgress: " + e.ToString());
+                return false;
+            }
+
             return true;
         }
 
@@ -2722,6 +2740,8 @@ namespace Galvotro
             {
                 bool take_a_break = false;
                 System.Threading.Thread.Sleep(5000);
+                if (m_pendingMapThread == null)
+                    break;
 
                 ArrayList items = Connect.db.GetAllPendingMaps();
                 foreach (PendingMap map in items)

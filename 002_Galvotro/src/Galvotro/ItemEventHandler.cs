@@ -62,6 +62,28 @@ namespace Galvotro
             }
             return this.refcount;
         }
+        public int Addref()
+        {
+            // The item's events are hooked once, on the first reference.
+            if (++this.refcount == 1)
+            {
+                events = Item as ItemEvents_Event;
+                events.Reply += new ItemEvents_ReplyEventHandler(events_Reply);
+                events.ReplyAll += new ItemEvents_ReplyAllEventHandler(events_ReplyAll);
+                events.Forward += new ItemEvents_ForwardEventHandler(events_Forward);
+            }
+            return this.refcount;
+        }
+        public void Dispose()
+        {
+            if (events != null)
+            {
+                events.Reply -= new ItemEvents_ReplyEventHandler(events_Reply);
+                events.ReplyAll -= new ItemEvents_ReplyAllEventHandler(events_ReplyAll);
+                events.Forward -= new ItemEvents_ForwardEventHandler(events_Forward);
+                events = null;
+            }
+        }
         /// <summary>
         /// Must run before any Add, Remove or Update call. Until then the lock is null, so
         /// LockGlobalList does nothing, and globalItemList is null.

@@ -66,6 +66,48 @@ namespace Galvotro
 			return (_userLicense == LicenseStatus.Trial); 
 		}
 
+		/// <summary>
+		/// Sets the status from what the registry holds: nothing stored is New, the demo name is a
+		/// trial whose encrypted expiry gives the days left, any other email needs a key that
+		/// passes checkHash.
+		/// </summary>
+		private void readLicense()
+		{
+			string license = null;
+			_userEmail = null;
+
+			RegistryKey licenseKey = Registry.CurrentUser.OpenSubKey(_keyLocation);
+			if (licenseKey != null)
+			{
+				_userEmail = licenseKey.GetValue("email") as string;
+				license = licenseKey.GetValue("license") as string;
+				licenseKey.Close();
+			}
+
+			if (_userEmail == null && license == null)
+			{
+				_userLicense = LicenseStatus.New;
+			}
+			else if (_userEmail == _demoName)
+			{
+				try
+				{
+					_userExpiry = new DateTime(long.Parse(decryptString(license)));
+					_daysLeft = (_userExpiry - DateTime.Today).Days;
+					_userLicense = (_daysLeft > 0) ? LicenseStatus.Trial : LicenseStatus.Expired;
+				}
+				catch (Exception)
+				{
+					// missing, undecryptable or not a tick count
+					_userLicense = LicenseStatus.Invalid;
+				}
+			}
+			else
+			{
+				_userLicense = checkHash(_userEmail, license) ? LicenseStatus.Purchased : LicenseStatus.Invalid;
+			}
+		}
+
 		public bool saveLicense(string inEmail, string inLicense)
 		{
 			try

@@ -68,6 +68,22 @@ namespace Galvotro
             }
         }
 
+        public void Add(Outlook.Inspector inspector, GalvotroToolbar parent)
+        {
+            Inspector = inspector;
+            Parent = parent;
+            OutlookInfo oi = new OutlookInfo();
+            commandBarHandler = new CommandBarHandler(inspector.CommandBars, ItemName);
+            commandBarHandler.AddButton("Link Task", "LinkTask" + Id, oi.TaskFaceID, new _CommandBarButtonEvents_ClickEventHandler(btn_LinkTaskClick));
+            commandBarHandler.AddButton("Galvotro", "Galvotro" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_GalvotroClick));
+            commandBarHandler.AddButton("Mailstream", "Mailstream" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_MailstreamClick));
+            commandBarHandler.AddButton("Do Task", "DoTask" + Id, Connect.faceForTask, new _CommandBarButtonEvents_ClickEventHandler(btn_DoTaskClick));
+            commandBarHandler.AddButton("Undo Task", "UndoTask" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_UndoTaskClick));
+            commandBarHandler.AddButton("Post Done", "PostDone" + Id, Connect.faceForCheckmark, new _CommandBarButtonEvents_ClickEventHandler(btn_PostDoneClick));
+            commandBarHandler.AddButton("Back Post", "BackPost" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_BackPostClick));
+            commandBarHandler.AddButton("Back Task", "BackTask" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_BackTaskClick));
+        }
+
         /// <summary>
         /// Turns a due date into the word shown on the toolbar. 4501-01-01 maps to "None", and
         /// ToDate maps "None" back to that same date, so the two must keep that sentinel in step.

@@ -41,6 +41,20 @@ namespace Galvotro
 		{
             Id = id;
         }
+
+        public void Add(Outlook.Inspector inspector, GalvotroToolbar parent)
+        {
+            Inspector = inspector;
+            Parent = parent;
+            commandBarHandler = new CommandBarHandler(inspector.CommandBars, ItemName);
+            // Listed in the order the PostType setter maps to indexes 1 to 5.
+            CommandBarComboBox postType = commandBarHandler.AddComboBox("Post Type", "PostType" + Id, 120, new _CommandBarComboBoxEvents_ChangeEventHandler(combo_PostTypeChanged));
+            foreach (string s in new string[] { "Call", "Meeting", "Instant Message", "Follow Up", "Other" })
+                postType.AddItem(s, System.Reflection.Missing.Value);
+            commandBarHandler.AddComboBox("Contacts", "ContactsCombo" + Id, 150, new _CommandBarComboBoxEvents_ChangeEventHandler(combo_ContactsChange));
+            commandBarHandler.AddButton("Contacts", "Contacts" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_ContactsClick));
+            commandBarHandler.AddButton("Guid Search", "GuidSearch" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(guidSearch_Click));
+        }
 		
 		public string PostType
 		{
@@ -170,7 +184,7 @@ namespace Galvotro
                     if (Parent.GetItem() is Outlook.PostItem)
                     {
                         ItemDatabase.SetOutlookProperty(Parent.GetItem(), "PostContact",
-                            Connect.db.MapListOfContactGuidsToNameString(who), true);
+                            Connect.db.MapListOfContactGuidsToNameString(who), true, Type.Missing);
                     }
                 }
             }

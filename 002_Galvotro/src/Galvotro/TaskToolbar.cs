@@ -35,6 +35,23 @@ namespace Galvotro
             Id = id;
         }
 
+        public void Add(Outlook.Inspector inspector, GalvotroToolbar parent)
+        {
+            Inspector = inspector;
+            Parent = parent;
+            commandBarHandler = new CommandBarHandler(inspector.CommandBars, ItemName);
+            commandBarHandler.AddButton("Call", "Call" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_CallClick));
+            commandBarHandler.AddButton("Meeting", "Meeting" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_MeetingClick));
+            commandBarHandler.AddButton("Email", "Email" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_EmailClick));
+            commandBarHandler.AddButton("Follow Up", "FollowUp" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_FollowupClick));
+            commandBarHandler.AddButton("Waiting for Reply", "WaitReply" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_WaitReplyClick));
+            commandBarHandler.AddButton("Contacts", "Contacts" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_ContactsClick));
+            commandBarHandler.AddButton("View Post", "ViewPost" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_ViewPostClick));
+            commandBarHandler.AddButton("Do Task", "DoTask" + Id, Connect.faceForTask, new _CommandBarButtonEvents_ClickEventHandler(btn_DoTaskClick));
+            commandBarHandler.AddButton("Unlink Task", "UnlinkTask" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_UnlinkTaskClick));
+            commandBarHandler.AddButton("Personal Task", "PersonalTask" + Id, 0, new _CommandBarButtonEvents_ClickEventHandler(btn_PersonalTaskClick));
+        }
+
         public void setTaskSubjectIfUndefined(string subject)
         {
             Outlook.TaskItem task = Parent.GetItem() as Outlook.TaskItem;
@@ -99,7 +116,7 @@ namespace Galvotro
                     if (Parent.GetItem() is Outlook.TaskItem)
                         GalvotroToolbar.SetContactLinks(Parent.GetItem(), who);
                     else if (Parent.GetItem() is Outlook.PostItem)
-                        ItemDatabase.SetOutlookProperty(Parent.GetItem(), "PostContact", Connect.db.MapListOfContactGuidsToNameString(who), true);
+                        ItemDatabase.SetOutlookProperty(Parent.GetItem(), "PostContact", Connect.db.MapListOfContactGuidsToNameString(who), true, Type.Missing);
                 }
             }
         }
