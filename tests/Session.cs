@@ -58,7 +58,8 @@ namespace Galvotro.Tests
 			});
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
-			thread.Join();
+			if (!thread.Join(TimeSpan.FromMinutes(3)))
+				throw new TimeoutException("the session did not end");
 			if (failure != null)
 				ExceptionDispatchInfo.Capture(failure).Throw();
 		}
