@@ -199,15 +199,13 @@ namespace Galvotro
 			//determine where my executable is located
 			ProcessModuleCollection modules = Process.GetCurrentProcess().Modules;
 			foreach (ProcessModule module in modules) {
-				// The path ends in the 12-character "galvotro.dll", but 14 characters are
-				// compared, so this test needs a two-character prefix such as a backslash plus one
-				// more. A module path shorter than 14 characters makes Substring throw, and the
-				// throw is not caught here.
-				if (module.FileName.Substring(module.FileName.Length - 14, 14) == "galvotro.dll") {
-					// Cutting 14 characters from the end keeps only the part of the path before
-					// the last 14 characters. Every help and file lookup that follows is built by
-					// adding a file name to this value, so the value has to end with a separator.
-					myExecutablePath = module.FileName.Substring(0, module.FileName.Length - 14);
+				// The path ends in the 12-character "galvotro.dll". A module path shorter than 12
+				// characters makes Substring throw, and the throw is not caught here.
+				if (module.FileName.Substring(module.FileName.Length - 12, 12) == "galvotro.dll") {
+					// Cutting the 12 characters of the file name keeps the folder with its
+					// separator. Every help and file lookup that follows is built by adding a file
+					// name to this value, so the value has to end with a separator.
+					myExecutablePath = module.FileName.Substring(0, module.FileName.Length - 12);
 					logMessage("Found my location: '" + myExecutablePath + "'");
 
 					//determine my build date

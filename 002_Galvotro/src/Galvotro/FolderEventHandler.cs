@@ -158,7 +158,6 @@ namespace Galvotro
 			try
 			{
 				ProcessItem(new ProcessItemData("Immediate", item, ItemDatabase.GetParentFolderOf(item)));
-				ItemEventHandler.AddItemEventHandler(item);
 			}
 			catch (System.Exception ex)
 			{
@@ -330,6 +329,17 @@ namespace Galvotro
 			catch (System.Exception ex)
 			{
 				Connect.logMessage("FolderEventHandler.ProcessItem: pending map: " + ex);
+			}
+
+			try
+			{
+				// a post or mail linked to a task gets its replies and forwards watched, as at
+				// startup (its task is saved after Link Task, and the item when its window closes)
+				ItemEventHandler.AddItemEventHandler(data.item);
+			}
+			catch (System.Exception ex)
+			{
+				Connect.logMessage("FolderEventHandler.ProcessItem: item events: " + ex);
 			}
 		}
 	}
