@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data.Odbc;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
@@ -35,11 +34,11 @@ namespace Galvotro.Tests
 
 		static int ItemIdRows(string guid)
 		{
-			using (OdbcConnection db = new OdbcConnection("DRIVER={SQLite ODBC (UTF-8) Driver};DATABASE=" + Path.Combine(Session.DbDirectory, "galvotro.db")))
+			using (OdbcConnection db = Session.OpenDatabase())
 			{
-				db.Open();
 				OdbcCommand st = db.CreateCommand();
-				st.CommandText = "SELECT COUNT(*) FROM itemid WHERE guid='" + guid + "'";
+				st.CommandText = "SELECT COUNT(*) FROM itemid WHERE guid=?";
+				st.Parameters.AddWithValue("?", guid);
 				return System.Convert.ToInt32(st.ExecuteScalar());
 			}
 		}

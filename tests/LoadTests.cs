@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data.Odbc;
-using System.IO;
 using System.Linq;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
@@ -14,9 +13,8 @@ namespace Galvotro.Tests
 		static List<string> Tables()
 		{
 			List<string> tables = new List<string>();
-			using (OdbcConnection db = new OdbcConnection("DRIVER={SQLite ODBC (UTF-8) Driver};DATABASE=" + Path.Combine(Session.DbDirectory, "galvotro.db")))
+			using (OdbcConnection db = Session.OpenDatabase())
 			{
-				db.Open();
 				OdbcCommand st = db.CreateCommand();
 				st.CommandText = "SELECT name FROM sqlite_master WHERE type='table' ORDER BY name";
 				using (OdbcDataReader r = st.ExecuteReader())

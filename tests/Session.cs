@@ -1,4 +1,5 @@
 using System;
+using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
@@ -75,6 +76,14 @@ namespace Galvotro.Tests
 		public static string DbDirectory
 		{
 			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Galvotro"); }
+		}
+
+		/// <summary>The add-in's database, opened as the add-in opens it.</summary>
+		public static OdbcConnection OpenDatabase()
+		{
+			OdbcConnection db = new OdbcConnection("DRIVER={SQLite ODBC (UTF-8) Driver};DATABASE=" + Path.Combine(DbDirectory, "galvotro.db"));
+			db.Open();
+			return db;
 		}
 
 		private void Load()
