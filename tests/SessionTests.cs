@@ -78,6 +78,9 @@ namespace Galvotro.Tests
 				Session.Wait(() => Connect.db.IsDeletedItem(post));
 				Assert.Null(Connect.db.LocateItemFromItem(task));
 
+				post.Move(s.Folder(OlDefaultFolders.olFolderInbox));
+				Session.Wait(() => Connect.db.LocateItemFromItem(task) == post);
+
 				// A folder made now has no folder events: only the pending map finds the sent copy.
 				MAPIFolder projects = store.Folders.Add("Projects", OlDefaultFolders.olFolderInbox);
 				MailItem mail = (MailItem) projects.Items.Add(OlItemType.olMailItem);
@@ -87,8 +90,9 @@ namespace Galvotro.Tests
 				string guid = Connect.db.GetGuid(mail);
 				mail.Send();
 				object found = null;
-				Session.Wait(() => Connect.db.MapGuidToItem(guid, out found) && ((MailItem) found).Parent == projects, 30);
-				Assert.Null(Connect.db.GetPendingMap(guid));
+				// PendingMapUpdate remaps the sent copy first and clears its pending entry after
+				Session.Wait(() => Connect.db.MapGuidToItem(guid, out found) && ((MailItem) found).Parent == projects &&
+					Connect.db.GetPendingMap(guid) == null, 30);
 			});
 		}
 

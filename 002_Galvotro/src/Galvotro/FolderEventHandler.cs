@@ -290,6 +290,11 @@ namespace Galvotro
 				else
 				{
 					Connect.db.SetProperty(data.item, "ParentFolder", data.folder.EntryID);
+					if (Connect.db.IsDeletedItem(data.item))
+					{
+						// moved back out of Deleted Items
+						Connect.db.SetDeleted(data.item, false);
+					}
 				}
 			}
 			catch (System.Exception ex)
