@@ -10,25 +10,18 @@ namespace Microsoft.Office.Core
 	public enum MsoControlType
 	{
 		msoControlButton = 1,
-		msoControlEdit = 2,
 		msoControlDropdown = 3,
-		msoControlComboBox = 4,
 		msoControlPopup = 10
 	}
 
 	public enum MsoBarPosition
 	{
-		msoBarLeft = 0,
 		msoBarTop = 1,
-		msoBarRight = 2,
-		msoBarBottom = 3,
 		msoBarFloating = 4
 	}
 
 	public enum MsoButtonStyle
 	{
-		msoButtonAutomatic = 0,
-		msoButtonIcon = 1,
 		msoButtonCaption = 2,
 		msoButtonIconAndCaption = 3
 	}
@@ -80,11 +73,6 @@ namespace Microsoft.Office.Core
 			}
 		}
 
-		public int Count
-		{
-			get { lock (bars) return bars.Count; }
-		}
-
 		public CommandBar ActiveMenuBar
 		{
 			get { return menuBar; }
@@ -128,7 +116,7 @@ namespace Microsoft.Office.Core
 			this.owner = owner;
 			Name = name;
 			Position = position;
-			Controls = new CommandBarControls(this);
+			Controls = new CommandBarControls();
 		}
 
 		public string Name { get; set; }
@@ -175,41 +163,9 @@ namespace Microsoft.Office.Core
 	public class CommandBarControls : IEnumerable
 	{
 		private readonly ArrayList controls = new ArrayList();
-		private readonly CommandBar bar;
 
-		internal CommandBarControls(CommandBar bar)
+		internal CommandBarControls()
 		{
-			this.bar = bar;
-		}
-
-		public int Count
-		{
-			get { lock (controls) return controls.Count; }
-		}
-
-		/// <summary>By 1-based index or caption (case-insensitive, ampersands ignored); throws when missing.</summary>
-		public CommandBarControl this[object Index]
-		{
-			get
-			{
-				lock (controls)
-				{
-					if (Index is string)
-					{
-						string caption = ((string)Index).Replace("&", "");
-						foreach (CommandBarControl control in controls)
-							if (control.Caption != null && string.Equals(control.Caption.Replace("&", ""), caption, StringComparison.OrdinalIgnoreCase))
-								return control;
-					}
-					else if (Index != null && !(Index is Missing))
-					{
-						int i = Convert.ToInt32(Index);
-						if (i >= 1 && i <= controls.Count)
-							return (CommandBarControl)controls[i - 1];
-					}
-				}
-				throw new ArgumentException("No control " + Index);
-			}
 		}
 
 		/// <summary>A new control of the Type (button when missing), before the 1-based Before or at the end.</summary>
@@ -222,9 +178,7 @@ namespace Microsoft.Office.Core
 				case MsoControlType.msoControlButton:
 					control = new CommandBarButton();
 					break;
-				case MsoControlType.msoControlEdit:
 				case MsoControlType.msoControlDropdown:
-				case MsoControlType.msoControlComboBox:
 					control = new CommandBarComboBox();
 					break;
 				case MsoControlType.msoControlPopup:
@@ -244,11 +198,6 @@ namespace Microsoft.Office.Core
 				controls.Insert(before - 1, control);
 			}
 			return control;
-		}
-
-		internal CommandBar Bar
-		{
-			get { return bar; }
 		}
 
 		internal void Remove(CommandBarControl control)
@@ -274,24 +223,15 @@ namespace Microsoft.Office.Core
 			Tag = "";
 			TooltipText = "";
 			Visible = true;
-			Enabled = true;
 		}
 
 		public string Caption { get; set; }
 		public string Tag { get; set; }
 		public string TooltipText { get; set; }
 		public bool Visible { get; set; }
-		public bool Enabled { get; set; }
-		public bool BeginGroup { get; set; }
 		public int Id { get; internal set; }
 		public MsoControlType Type { get; internal set; }
 		public int Width { get; set; }
-
-		/// <summary>The command bar holding the control.</summary>
-		public object Parent
-		{
-			get { return Owner == null ? null : Owner.Bar; }
-		}
 
 		public void Delete(object Temporary)
 		{
@@ -337,18 +277,10 @@ namespace Microsoft.Office.Core
 		{
 		}
 
-		/// <summary>The shown text; setting it selects the entry of that text, if any.</summary>
+		/// <summary>The shown text.</summary>
 		public string Text
 		{
 			get { lock (items) return text; }
-			set
-			{
-				lock (items)
-				{
-					text = value ?? "";
-					listIndex = items.IndexOf(text) + 1;
-				}
-			}
 		}
 
 		/// <summary>1-based selected entry, 0 for none; setting it sets Text (an index outside the list selects none).</summary>

@@ -19,20 +19,16 @@ namespace Microsoft.Office.Interop.Outlook
 	public enum OlDefaultFolders
 	{
 		olFolderDeletedItems = 3, olFolderOutbox = 4, olFolderSentMail = 5, olFolderInbox = 6, olFolderCalendar = 9,
-		olFolderContacts = 10, olFolderJournal = 11, olFolderNotes = 12, olFolderTasks = 13, olFolderDrafts = 16
+		olFolderContacts = 10, olFolderNotes = 12, olFolderTasks = 13, olFolderDrafts = 16
 	}
-	public enum OlItemType { olMailItem = 0, olAppointmentItem = 1, olContactItem = 2, olTaskItem = 3, olJournalItem = 4, olNoteItem = 5, olPostItem = 6 }
+	public enum OlItemType { olMailItem = 0, olAppointmentItem = 1, olContactItem = 2, olTaskItem = 3, olPostItem = 6 }
 	public enum OlInspectorClose { olSave = 0, olDiscard = 1, olPromptForSave = 2 }
 	public enum OlTaskStatus { olTaskNotStarted = 0, olTaskInProgress = 1, olTaskComplete = 2, olTaskWaiting = 3, olTaskDeferred = 4 }
 	public enum OlImportance { olImportanceLow = 0, olImportanceNormal = 1, olImportanceHigh = 2 }
-	public enum OlUserPropertyType
-	{
-		olOutlookInternal = 0, olText = 1, olNumber = 3, olDateTime = 5, olYesNo = 6, olDuration = 7, olKeywords = 11,
-		olPercent = 12, olCurrency = 14, olFormula = 18, olCombination = 19
-	}
-	public enum OlViewType { olTableView = 0, olCardView = 1, olCalendarView = 2, olIconView = 3, olTimelineView = 4 }
-	public enum OlViewSaveOption { olViewSaveOptionThisFolderEveryone = 0, olViewSaveOptionThisFolderOnlyMe = 1, olViewSaveOptionAllFoldersOfType = 2 }
-	public enum OlFolderDisplayMode { olFolderDisplayNormal = 0, olFolderDisplayFolderOnly = 1, olFolderDisplayNoNavigation = 2 }
+	public enum OlUserPropertyType { olText = 1 }
+	public enum OlViewType { olTableView = 0 }
+	public enum OlViewSaveOption { olViewSaveOptionThisFolderEveryone = 0, olViewSaveOptionAllFoldersOfType = 2 }
+	public enum OlFolderDisplayMode { olFolderDisplayNormal = 0 }
 
 	public delegate void ItemEvents_OpenEventHandler(ref bool Cancel);
 	public delegate void ItemEvents_WriteEventHandler(ref bool Cancel);
@@ -52,7 +48,6 @@ namespace Microsoft.Office.Interop.Outlook
 	public delegate void NameSpaceEvents_OptionsPagesAddEventHandler(PropertyPages Pages, MAPIFolder Folder);
 	public delegate void ItemsEvents_ItemAddEventHandler(object Item);
 	public delegate void ItemsEvents_ItemChangeEventHandler(object Item);
-	public delegate void ItemsEvents_ItemRemoveEventHandler();
 	public delegate void SyncObjectEvents_SyncStartEventHandler();
 	public delegate void SyncObjectEvents_SyncEndEventHandler();
 	public delegate void SyncObjectEvents_OnErrorEventHandler(int Code, string Description);
@@ -79,13 +74,6 @@ namespace Microsoft.Office.Interop.Outlook
 	public interface InspectorEvents_10_Event
 	{
 		event InspectorEvents_10_CloseEventHandler Close;
-	}
-
-	public interface ItemsEvents_Event
-	{
-		event ItemsEvents_ItemAddEventHandler ItemAdd;
-		event ItemsEvents_ItemChangeEventHandler ItemChange;
-		event ItemsEvents_ItemRemoveEventHandler ItemRemove;
 	}
 
 	public interface PropertyPage
@@ -424,27 +412,23 @@ namespace Microsoft.Office.Interop.Outlook
 		}
 	}
 
-	public class SyncObjects : IEnumerable
+	public class SyncObjects
 	{
-		readonly SyncObjectClass[] all = { new SyncObjectClass("All Accounts") };
+		readonly SyncObjectClass[] all = { new SyncObjectClass() };
 
 		internal SyncObjects()
 		{
 		}
 
-		public int Count { get { return all.Length; } }
 		public SyncObjectClass this[object Index] { get { return Host.At(all, Index); } }
-		public IEnumerator GetEnumerator() { return all.GetEnumerator(); }
 	}
 
 	public class SyncObjectClass
 	{
-		internal SyncObjectClass(string name)
+		internal SyncObjectClass()
 		{
-			Name = name;
 		}
 
-		public string Name { get; private set; }
 		public event SyncObjectEvents_SyncStartEventHandler SyncStart;
 		public event SyncObjectEvents_SyncEndEventHandler SyncEnd;
 		public event SyncObjectEvents_OnErrorEventHandler OnError;
@@ -481,7 +465,6 @@ namespace Microsoft.Office.Interop.Outlook
 		}
 
 		public int Count { get { return open.Count; } }
-		public Explorer this[object Index] { get { return open.At(Index); } }
 		public IEnumerator GetEnumerator() { return open.Snapshot().GetEnumerator(); }
 		public event ExplorersEvents_NewExplorerEventHandler NewExplorer;
 
@@ -536,12 +519,6 @@ namespace Microsoft.Office.Interop.Outlook
 		public void Display()
 		{
 			app.Activated(this);
-		}
-
-		public void Activate()
-		{
-			app.Activated(this);
-			Host.Raise(activate);
 		}
 
 		// Raises Close, then the explorer leaves Explorers.
@@ -643,11 +620,6 @@ namespace Microsoft.Office.Interop.Outlook
 			item.Close(SaveMode);
 		}
 
-		public void Display(object Modal)
-		{
-			app.Activated(this);
-		}
-
 		public void Activate()
 		{
 			app.Activated(this);
@@ -718,8 +690,6 @@ namespace Microsoft.Office.Interop.Outlook
 			this.owner = owner;
 		}
 
-		public int Count { get { lock (list) return list.Count; } }
-
 		// By name or 1-based index; null when there is none.
 		public MAPIFolder this[object Index]
 		{
@@ -769,7 +739,7 @@ namespace Microsoft.Office.Interop.Outlook
 		}
 	}
 
-	public class Items : IEnumerable, ItemsEvents_Event
+	public class Items : IEnumerable
 	{
 		readonly MAPIFolder folder;
 		readonly List<ItemBase> list = new List<ItemBase>();
@@ -781,25 +751,6 @@ namespace Microsoft.Office.Interop.Outlook
 
 		public event ItemsEvents_ItemAddEventHandler ItemAdd;
 		public event ItemsEvents_ItemChangeEventHandler ItemChange;
-		public event ItemsEvents_ItemRemoveEventHandler ItemRemove;
-
-		public int Count { get { lock (list) return list.Count; } }
-
-		// By 1-based index, or the first item with that subject.
-		public object this[object Index]
-		{
-			get {
-				lock (list) {
-					string subject = Index as string;
-					if (subject == null)
-						return Host.At(list, Index);
-					ItemBase item = list.FirstOrDefault(i => string.Equals(i.Subject, subject, StringComparison.OrdinalIgnoreCase));
-					if (item == null)
-						throw Host.NotFound("item " + subject);
-					return item;
-				}
-			}
-		}
 
 		public IEnumerator GetEnumerator() { lock (list) return list.ToArray().GetEnumerator(); }
 
@@ -853,15 +804,12 @@ namespace Microsoft.Office.Interop.Outlook
 
 		internal void Take(ItemBase item)
 		{
-			bool removed;
 			lock (list)
-				removed = list.Remove(item);
-			if (removed)
-				Host.Raise(ItemRemove);
+				list.Remove(item);
 		}
 	}
 
-	public class Views : IEnumerable
+	public class Views
 	{
 		readonly MAPIFolder folder;
 		readonly List<View> list = new List<View>();
@@ -870,8 +818,6 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			this.folder = folder;
 		}
-
-		public IEnumerator GetEnumerator() { lock (list) return list.ToArray().GetEnumerator(); }
 
 		// By name or 1-based index; null when there is none.
 		public View this[object Index]
@@ -983,7 +929,6 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 		}
 
-		public int Count { get { lock (pages) return pages.Count; } }
 		public object this[object Index] { get { lock (pages) return Host.At(pages, Index); } }
 		public IEnumerator GetEnumerator() { lock (pages) return pages.ToArray().GetEnumerator(); }
 

@@ -286,14 +286,12 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			Init("To", "");
 			Init("SenderName", "");
-			Init("SenderEmailAddress", "");
 		}
 
 		internal override OlItemType Kind { get { return OlItemType.olMailItem; } }
 
 		public string To { get { return Get<string>("To"); } set { Set("To", value); } }
 		public string SenderName { get { return Get<string>("SenderName"); } set { Set("SenderName", value); } }
-		public string SenderEmailAddress { get { return Get<string>("SenderEmailAddress"); } set { Set("SenderEmailAddress", value); } }
 
 		// Where the sent copy goes; null unless set (then Sent Items).
 		public MAPIFolder SaveSentMessageFolder
@@ -308,7 +306,7 @@ namespace Microsoft.Office.Interop.Outlook
 
 		// BeforeCheckNames and Send (either may cancel); the window closes; the mail goes to the
 		// Outbox (ItemAdd there); the sent copy lands with a new EntryID in SaveSentMessageFolder or
-		// Sent Items (ItemAdd) and the mail leaves the Outbox (ItemRemove).
+		// Sent Items (ItemAdd) and the mail leaves the Outbox.
 		public void Send()
 		{
 			if (Host.RaiseCancel(beforeCheckNames))
@@ -373,26 +371,12 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			Init("Status", OlTaskStatus.olTaskNotStarted);
 			Init("StartDate", None);
-			Init("DueDate", None);
 		}
 
 		internal override OlItemType Kind { get { return OlItemType.olTaskItem; } }
 
 		public OlTaskStatus Status { get { return Get<OlTaskStatus>("Status"); } set { Set("Status", value); } }
 		public DateTime StartDate { get { return Get<DateTime>("StartDate"); } set { Set("StartDate", value); } }
-		public DateTime DueDate { get { return Get<DateTime>("DueDate"); } set { Set("DueDate", value); } }
-
-		// The same as Status being complete.
-		public bool Complete
-		{
-			get { return Status == OlTaskStatus.olTaskComplete; }
-			set {
-				if (value)
-					Status = OlTaskStatus.olTaskComplete;
-				else if (Status == OlTaskStatus.olTaskComplete)
-					Status = OlTaskStatus.olTaskNotStarted;
-			}
-		}
 	}
 
 	public class ContactItem : ItemBase
@@ -401,8 +385,6 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			Init("FullName", "");
 			Init("Email1Address", "");
-			Init("Email2Address", "");
-			Init("Email3Address", "");
 		}
 
 		internal override OlItemType Kind { get { return OlItemType.olContactItem; } }
@@ -418,26 +400,18 @@ namespace Microsoft.Office.Interop.Outlook
 		}
 
 		public string Email1Address { get { return Get<string>("Email1Address"); } set { Set("Email1Address", value); } }
-		public string Email2Address { get { return Get<string>("Email2Address"); } set { Set("Email2Address", value); } }
-		public string Email3Address { get { return Get<string>("Email3Address"); } set { Set("Email3Address", value); } }
 	}
 
 	public class AppointmentItem : ItemBase
 	{
 		internal AppointmentItem(MAPIFolder parent) : base(parent)
 		{
-			DateTime hour = DateTime.Today.AddHours(DateTime.Now.Hour + 1);
-			Init("Start", hour);
-			Init("End", hour.AddMinutes(30));
 		}
 
 		internal override OlItemType Kind { get { return OlItemType.olAppointmentItem; } }
-
-		public DateTime Start { get { return Get<DateTime>("Start"); } set { Set("Start", value); } }
-		public DateTime End { get { return Get<DateTime>("End"); } set { Set("End", value); } }
 	}
 
-	public class UserProperties : IEnumerable
+	public class UserProperties
 	{
 		readonly ItemBase item;
 		readonly List<UserProperty> list = new List<UserProperty>();
@@ -446,9 +420,6 @@ namespace Microsoft.Office.Interop.Outlook
 		{
 			this.item = item;
 		}
-
-		public int Count { get { lock (list) return list.Count; } }
-		public IEnumerator GetEnumerator() { lock (list) return list.ToArray().GetEnumerator(); }
 
 		// By name (null when missing) or 1-based index.
 		public UserProperty this[object Index]

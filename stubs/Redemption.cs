@@ -109,7 +109,6 @@ namespace Redemption
 
 		public object Item { get { return item; } set { item = Safe.Wrap(value); } }
 		public string Body { get { return Safe.Need(item).Body; } }
-		public string SenderName { get { return Safe.Need(item).Get<string>("SenderName"); } }
 		public int GetIDsFromNames(string guid, string name) { return Safe.IdOf(guid, name); }
 		public object get_Fields(int PropTag) { return Safe.Get(item, PropTag); }
 		public void set_Fields(int PropTag, object Value) { Safe.Set(item, PropTag, Value); }
@@ -144,8 +143,8 @@ namespace Redemption
 				ContactItem c = o as ContactItem;
 				if (c == null)
 					continue;
-				string address = new string[] { c.Email1Address, c.Email2Address, c.Email3Address }.FirstOrDefault(a => !string.IsNullOrEmpty(a));
-				if (address == null)
+				string address = c.Email1Address;
+				if (string.IsNullOrEmpty(address))
 					continue;
 				chosen.Append(new SafeRecipient(string.IsNullOrEmpty(c.FullName) ? address : c.FullName, address, c.EntryID));
 				if (OneAddress is bool && (bool)OneAddress)
@@ -175,8 +174,6 @@ namespace Redemption
 			}
 		}
 
-		public int Count { get { lock (list) return list.Count; } }
-		public SafeRecipient this[object Index] { get { lock (list) return Host.At(list, Index); } }
 		public IEnumerator GetEnumerator() { lock (list) return list.ToArray().GetEnumerator(); }
 
 		public SafeRecipient Add(string Name)
@@ -209,8 +206,7 @@ namespace Redemption
 					ContactItem c = o as ContactItem;
 					if (c == null)
 						continue;
-					string address = new string[] { c.Email1Address, c.Email2Address, c.Email3Address }
-						.FirstOrDefault(a => !string.IsNullOrEmpty(a) && string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
+					string address = (!string.IsNullOrEmpty(c.Email1Address) && string.Equals(c.Email1Address, name, StringComparison.OrdinalIgnoreCase)) ? c.Email1Address : null;
 					if (address == null && string.Equals(c.FullName, name, StringComparison.OrdinalIgnoreCase))
 						address = c.Email1Address;
 					if (address != null)

@@ -51,14 +51,6 @@ namespace Galvotro
 			}
 		}
 
-		public CommandBar CommandBar
-		{
-			get
-			{
-				return commandBar;
-			}
-		}
-
 		/// <summary>
 		/// Adds a button with the caption and tag, or takes the bar's button of that tag if it
 		/// already has one, and hooks the handler to its Click. A faceId of 0 shows the caption
