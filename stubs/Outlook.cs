@@ -132,6 +132,18 @@ namespace Microsoft.Office.Interop.Outlook
 			return -1;
 		}
 
+		// By name (case-insensitive) or 1-based index; null when there is none.
+		internal static T ByNameOrIndex<T>(List<T> list, object index, Func<T, string> nameOf) where T : class
+		{
+			lock (list) {
+				int i = Index(index);
+				if (i > 0)
+					return (i <= list.Count) ? list[i - 1] : null;
+				string name = index as string;
+				return list.FirstOrDefault(x => string.Equals(nameOf(x), name, StringComparison.OrdinalIgnoreCase));
+			}
+		}
+
 		internal static T At<T>(IList<T> list, object index) where T : class
 		{
 			int i = Index(index);
@@ -690,19 +702,7 @@ namespace Microsoft.Office.Interop.Outlook
 			this.owner = owner;
 		}
 
-		// By name or 1-based index; null when there is none.
-		public MAPIFolder this[object Index]
-		{
-			get {
-				lock (list) {
-					int i = Host.Index(Index);
-					if (i > 0)
-						return (i <= list.Count) ? list[i - 1] : null;
-					string name = Index as string;
-					return list.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
-				}
-			}
-		}
+		public MAPIFolder this[object Index] { get { return Host.ByNameOrIndex(list, Index, f => f.Name); } }
 
 		public IEnumerator GetEnumerator() { return Snapshot().GetEnumerator(); }
 		internal MAPIFolder[] Snapshot() { lock (list) return list.ToArray(); }
@@ -819,19 +819,7 @@ namespace Microsoft.Office.Interop.Outlook
 			this.folder = folder;
 		}
 
-		// By name or 1-based index; null when there is none.
-		public View this[object Index]
-		{
-			get {
-				lock (list) {
-					int i = Host.Index(Index);
-					if (i > 0)
-						return (i <= list.Count) ? list[i - 1] : null;
-					string name = Index as string;
-					return list.FirstOrDefault(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
-				}
-			}
-		}
+		public View this[object Index] { get { return Host.ByNameOrIndex(list, Index, v => v.Name); } }
 
 		public View Add(string Name, OlViewType ViewType, OlViewSaveOption SaveOption)
 		{
