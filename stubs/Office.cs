@@ -283,7 +283,7 @@ namespace Microsoft.Office.Core
 			get { lock (items) return text; }
 		}
 
-		/// <summary>1-based selected entry, 0 for none; setting it sets Text (an index outside the list selects none).</summary>
+		/// <summary>1-based selected entry, 0 for none; setting it sets Text (an index past the list is refused, as in Office).</summary>
 		public int ListIndex
 		{
 			get { lock (items) return listIndex; }
@@ -291,7 +291,9 @@ namespace Microsoft.Office.Core
 			{
 				lock (items)
 				{
-					listIndex = (value >= 1 && value <= items.Count) ? value : 0;
+					if (value < 0 || value > items.Count)
+						throw new ArgumentException("Invalid procedure call or argument.", "ListIndex");
+					listIndex = value;
 					text = listIndex == 0 ? "" : (string)items[listIndex - 1];
 				}
 			}

@@ -702,7 +702,17 @@ namespace Microsoft.Office.Interop.Outlook
 			this.owner = owner;
 		}
 
-		public MAPIFolder this[object Index] { get { return Host.ByNameOrIndex(list, Index, f => f.Name); } }
+		// As in Outlook, a folder that is not there is refused, not answered with null.
+		public MAPIFolder this[object Index]
+		{
+			get
+			{
+				MAPIFolder folder = Host.ByNameOrIndex(list, Index, f => f.Name);
+				if (folder == null)
+					throw new COMException("The attempted operation failed.  An object could not be found.", unchecked((int)0x8004010F));
+				return folder;
+			}
+		}
 
 		public IEnumerator GetEnumerator() { return Snapshot().GetEnumerator(); }
 		internal MAPIFolder[] Snapshot() { lock (list) return list.ToArray(); }

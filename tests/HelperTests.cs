@@ -34,6 +34,7 @@ namespace Galvotro.Tests
 			Assert.Equal("Tomorrow", PostTaskToolbar.FromDateToWhen(today.AddDays(1)));
 			Assert.Equal(today.AddDays(3).DayOfWeek.ToString(), PostTaskToolbar.FromDateToWhen(today.AddDays(3)));
 			Assert.Equal(today.AddDays(9).ToShortDateString(), PostTaskToolbar.FromDateToWhen(today.AddDays(9)));
+			Assert.Equal(today.AddDays(7).ToShortDateString(), PostTaskToolbar.FromDateToWhen(today.AddDays(7)));
 
 			Assert.Equal(new DateTime(4501, 1, 1), PostTaskToolbar.ToDate("None", null));
 			Assert.Equal(today.AddDays(1).AddHours(13), PostTaskToolbar.ToDate("Tomorrow", "1 PM"));

@@ -49,8 +49,6 @@ namespace Galvotro.Tests
 		{
 			Session.Run(s =>
 			{
-				Contact(s, "Ann Lee", "ann@example.com");
-				Contact(s, "Bob Ray", "bob@example.com");
 				PostItem post = s.NewPost(s.Folder(OlDefaultFolders.olFolderInbox), "Budget");
 				post.UserProperties.Add("PostType", OlUserPropertyType.olText, true, 0).Value = "Meeting";
 				post.Save();
@@ -60,8 +58,13 @@ namespace Galvotro.Tests
 				Assert.Equal("Meeting", type.Text);
 
 				Pick(type, 4);
-				bars[PostTypeToolbar.ItemName].Controls.OfType<CommandBarButton>().First(c => c.Caption == "Contacts").Execute();
+				CommandBarButton pickContacts = bars[PostTypeToolbar.ItemName].Controls.OfType<CommandBarButton>().First(c => c.Caption == "Contacts");
 				CommandBarComboBox contacts = Combo(bars, PostTypeToolbar.ItemName, "Contacts");
+				pickContacts.Execute();
+				Assert.Equal(0, contacts.ListCount);
+				Contact(s, "Ann Lee", "ann@example.com");
+				Contact(s, "Bob Ray", "bob@example.com");
+				pickContacts.Execute();
 				Assert.Equal(new[] { "Ann Lee", "Bob Ray" }, Enumerable.Range(1, contacts.ListCount).Select(contacts.get_List));
 				Assert.Equal("Ann Lee; Bob Ray", post.UserProperties["PostContact"].Value);
 				post.Save();

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
@@ -50,6 +51,10 @@ namespace Galvotro.Tests
 				CommandBarPopup help = (CommandBarPopup) s.Explorer.CommandBars.ActiveMenuBar.FindControl(MsoControlType.msoControlPopup, 30010, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 				Assert.Equal(new[] { "Galvotro Help", "About Galvotro" }, help.Controls.Cast<CommandBarControl>().Select(c => c.Caption).ToArray());
 				Assert.IsType<OptionsPropertyPage>(s.App.ShowOptions().Cast<object>().Single());
+
+				s.Restart();
+				activeTasks = s.Folder(OlDefaultFolders.olFolderTasks).Views["Active Tasks"].XML;
+				Assert.Single(Regex.Matches(activeTasks, "<heading>PostFolder</heading>").Cast<Match>());
 			});
 		}
 

@@ -17,7 +17,8 @@ namespace Galvotro.Tests
 	/// store and an explorer on the Inbox, Galvotro.Connect made from its ProgId, OnConnection and
 	/// OnStartupComplete; at the end every window closes and the add-in is unloaded. It runs on a
 	/// thread of its own (OnConnection names its thread), on a fresh registry and database folder
-	/// unless told otherwise, and Boxes answers the message boxes (Yes where a box offers it).
+	/// unless told otherwise (or with no window open), and Boxes answers the message boxes (Yes where
+	/// a box offers it).
 	/// </summary>
 	public class Session
 	{
@@ -29,7 +30,7 @@ namespace Galvotro.Tests
 		private Array custom = new object[0];
 		private bool unloaded;
 
-		public static void Run(Action<Session> job, Func<string, string, DialogResult> answer = null, Action<Form> onForm = null, bool fresh = true)
+		public static void Run(Action<Session> job, Func<string, string, DialogResult> answer = null, Action<Form> onForm = null, bool fresh = true, bool windows = true)
 		{
 			if (fresh)
 				Fresh();
@@ -41,7 +42,7 @@ namespace Galvotro.Tests
 					using (Boxes boxes = new Boxes(answer ?? ((caption, text) => DialogResult.Yes), onForm))
 					{
 						Session session = new Session { Boxes = boxes };
-						session.Load();
+						session.Load(windows);
 						try
 						{
 							job(session);
@@ -86,12 +87,18 @@ namespace Galvotro.Tests
 			return db;
 		}
 
-		private void Load()
+		private void Load(bool windows)
 		{
-			App = new Microsoft.Office.Interop.Outlook.Application();
-			NS = App.GetNamespace("MAPI");
-			Explorer = App.Explorers.Add(Folder(OlDefaultFolders.olFolderInbox), OlFolderDisplayMode.olFolderDisplayNormal);
-			Explorer.Display();
+			if (App == null)
+			{
+				App = new Microsoft.Office.Interop.Outlook.Application();
+				NS = App.GetNamespace("MAPI");
+			}
+			if (windows)
+			{
+				Explorer = App.Explorers.Add(Folder(OlDefaultFolders.olFolderInbox), OlFolderDisplayMode.olFolderDisplayNormal);
+				Explorer.Display();
+			}
 			AddIn = (Connect) App.CreateObject("Galvotro.Connect");
 			AddIn.OnConnection(App, ext_ConnectMode.ext_cm_Startup, AddIn, ref custom);
 			AddIn.OnStartupComplete(ref custom);
@@ -108,6 +115,34 @@ namespace Galvotro.Tests
 				explorer.Close();
 			AddIn.OnBeginShutdown(ref custom);
 			AddIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+		}
+
+		/// <summary>
+		/// Outlook closed and started again on the same store, on a thread of its own as in Run
+		/// (OnConnection names its thread), with its message boxes answered Yes.
+		/// </summary>
+		public void Restart()
+		{
+			Unload();
+			unloaded = false;
+			Exception failure = null;
+			Thread thread = new Thread(() =>
+			{
+				try
+				{
+					using (new Boxes((caption, text) => DialogResult.Yes))
+						Load(true);
+				}
+				catch (Exception e)
+				{
+					failure = e;
+				}
+			});
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			thread.Join();
+			if (failure != null)
+				ExceptionDispatchInfo.Capture(failure).Throw();
 		}
 
 		public MAPIFolder Folder(OlDefaultFolders folder)

@@ -109,6 +109,8 @@ namespace Galvotro.Tests
 				s.Unload();
 				Assert.Null(Connect.db);
 			});
+			// Outlook started with no window: the add-in starts nothing, and unloading returns
+			Session.Run(s => Assert.Null(Connect.db), windows: false);
 		}
 	}
 }

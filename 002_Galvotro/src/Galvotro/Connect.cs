@@ -261,6 +261,10 @@ namespace Galvotro
 				this.OnBeginShutdown(ref custom);
 			}
 
+			// OnConnection returned early because no window was open, so there is nothing to stop
+			if (myShutdownSemaphore == null)
+				return;
+
 			// Until my shutdown finishes, wait in this OnDisconnection handler.  When the shutdown signal
 			// is received from the EventListener class, it will release the semaphore, letting this thread continue.
 			// Note that there might be up to two additional releases from EventListener processing in-progress
@@ -459,13 +463,19 @@ namespace Galvotro
                 logMessage("OnStartupComplete: calling FolderEventHandler.Initialize()");
                 FolderEventHandler.Initialize();
                 // Folder cleanup stays locked while handlers are attached to every top-level
-                // store. On an exception the unlock is skipped and cleanup stays locked.
+                // store, and is unlocked again on an exception.
                 FolderEventHandler.LockFolderCleanup();
-                foreach (MAPIFolder folder in Connect.olNS.Folders)
+                try
                 {
-                    FolderEventHandler.AddEventsForFoldersAndItems(folder);
+                    foreach (MAPIFolder folder in Connect.olNS.Folders)
+                    {
+                        FolderEventHandler.AddEventsForFoldersAndItems(folder);
+                    }
                 }
-                FolderEventHandler.UnlockFolderCleanup();
+                finally
+                {
+                    FolderEventHandler.UnlockFolderCleanup();
+                }
 
             }
             catch (System.Exception ex)
@@ -554,10 +564,16 @@ namespace Galvotro
 					}
 					if (outlookRootFolder != null)
 					{
-						// On a missing child, the Folders indexer may throw instead of returning
-						// null. In that case the catch below logs it and no ScratchPad folder is
-						// added.
-						Microsoft.Office.Interop.Outlook.MAPIFolder scratchpadFolder = outlookRootFolder.Folders["ScratchPad"];
+						// On a missing child, the Folders indexer throws instead of returning null,
+						// so the folder is then taken as missing and added.
+						Microsoft.Office.Interop.Outlook.MAPIFolder scratchpadFolder = null;
+						try
+						{
+							scratchpadFolder = outlookRootFolder.Folders["ScratchPad"];
+						}
+						catch (System.Exception)
+						{
+						}
 						if (scratchpadFolder == null)
 						{
 							//add folder as scratchpad
@@ -603,6 +619,7 @@ namespace Galvotro
             XmlTextWriter xmlTW = new XmlTextWriter(filename, null);
             xmlTW.Formatting = Formatting.Indented;
             doc.Save(xmlTW);
+            xmlTW.Close();
         }
         private void deleteNodes(XmlNode root, XmlNodeList nodes)
         {
@@ -794,8 +811,8 @@ namespace Galvotro
 			{
 				Microsoft.Office.Interop.Outlook.Views views = olNS.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderTasks).Views;
 				Microsoft.Office.Interop.Outlook.View activeTaskView = views["Active Tasks"];
-				// Unlike the other views, this one changes an existing view and has no check for
-				// columns already added. Each run appends another copy of both columns.
+				// Unlike the other views, this one changes an existing view; the columns are added
+				// only when it does not have them yet.
 				if (activeTaskView != null)
 				{
 					string simpleListXml = activeTaskView.XML;
@@ -807,6 +824,9 @@ namespace Galvotro
 
 						XmlNode root = doc.DocumentElement;
 						XmlNode newNode = null;
+
+						if (root.SelectNodes("column[heading='PostFolder']").Count > 0)
+							return;
 
 						newNode = root.AppendChild(doc.CreateElement("column"));
 						addNodeItem(doc, newNode, "heading", "PostFolder");

@@ -13,6 +13,8 @@ namespace Galvotro
 		private const Int32 EN_SETFOCUS = 0x0100;
 		private const Int32 EN_KILLFOCUS = 0x0200;
 		private const Int32 EN_ENTER = 0x0700;
+		private const Int32 WM_KEYDOWN = 0x0100;
+		private const Int32 VK_RETURN = 0x0D;
 
 		private FocusHandler()
 		{
@@ -47,7 +49,7 @@ namespace Galvotro
 						{
 							// success is never set, so the loops do not stop early and every
 							// matching child receives the message.
-							child.SendMessage(EN_ENTER, 0, 0);
+							child.SendMessage(WM_KEYDOWN, VK_RETURN, 0);
 						}
 					}
 				}

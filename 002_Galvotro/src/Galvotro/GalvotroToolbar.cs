@@ -469,64 +469,67 @@ namespace Galvotro {
 		public object GetAssociatedTaskOrAppointment( bool force, ref bool bCreated ) {
 
 			// The database lock is held from the lookup through the creation and linking, so two
-			// callers cannot each create a task for the same post. An exception before
-			// UnlockDatabase leaves it locked.
+			// callers cannot each create a task for the same post. The finally releases it when an
+			// exception is thrown.
 			Connect.db.LockDatabase( );
-			// When force is true the lookup is skipped, so an extra task is created even if one is
-			// already linked.
-			object linkedTask = force ? null : Connect.db.LocateItemFromItem( Item );
+			object linkedTask;
+			try {
+				// When force is true the lookup is skipped, so an extra task is created even if one is
+				// already linked.
+				linkedTask = force ? null : Connect.db.LocateItemFromItem( Item );
 
-			// A task is never linked to itself; when Item is a task, the lookup result, possibly
-			// null, is returned as it is.
-			if ( ( linkedTask == null ) && ! ( Item is Outlook.TaskItem ) ) {
-				linkedTask = Connect.getApp().CreateItem( Outlook.OlItemType.olTaskItem );
+				// A task is never linked to itself; when Item is a task, the lookup result, possibly
+				// null, is returned as it is.
+				if ( ( linkedTask == null ) && ! ( Item is Outlook.TaskItem ) ) {
+					linkedTask = Connect.getApp().CreateItem( Outlook.OlItemType.olTaskItem );
 
-				string parentFolderName = ItemDatabase.GetParentFolderNameOf( Item );
+					string parentFolderName = ItemDatabase.GetParentFolderNameOf( Item );
 
-				bool saved = ItemDatabase.IsItemSaved( Item );
-				if (!saved) {
-					// The post must be saved before it can be linked, so an unsaved post is saved
-					// here first.
-					ItemDatabase.SaveOutlookItem( Item );
-					saved = true;
+					bool saved = ItemDatabase.IsItemSaved( Item );
+					if (!saved) {
+						// The post must be saved before it can be linked, so an unsaved post is saved
+						// here first.
+						ItemDatabase.SaveOutlookItem( Item );
+						saved = true;
+					}
+
+					// Items in Drafts or Outbox are never linked. The new task is still returned, but
+					// it is unsaved and bCreated stays false.
+					if (saved &&
+						(parentFolderName.IndexOf("Drafts")==-1 &&
+						 parentFolderName.IndexOf("Outbox")==-1) )	{
+
+						// Flag this Post as now associated with a Task
+						Connect.db.SetProperty( Item, "Categories", "Galvotro Task" );
+
+						Connect.db.AddItemAssociation( linkedTask, Item, "tasklink" );
+						// The dolink association is removed right after the tasklink is added, so the
+						// task carries only the tasklink to this post.
+						Connect.db.DeleteDolinkAssociation( linkedTask );
+
+						Outlook.MAPIFolder parentFolderProperty = Connect.db.GetParentFolderPropertyOf( Item );
+						// Falls back to the item's real parent folder when no folder property has been
+						// stored.
+						if (parentFolderProperty == null)
+							parentFolderProperty = ItemDatabase.GetParentFolderOf( Item );
+
+						if (parentFolderProperty != null)
+							ItemDatabase.SetOutlookProperty(linkedTask, "PostFolder", parentFolderProperty.Name, true, Type.Missing );
+
+						// Both items are marked changed so that Outlook saves the new links and
+						// properties.
+						Changed( linkedTask );
+						this.Changed( );
+
+						bCreated = true;
+
+						FolderEventHandler.ProcessImmediateFolderEvent( Item );
+						FolderEventHandler.ProcessImmediateFolderEvent( linkedTask );
+					}
 				}
-
-				// Items in Drafts or Outbox are never linked. The new task is still returned, but
-				// it is unsaved and bCreated stays false.
-				if (saved &&
-					(parentFolderName.IndexOf("Drafts")==-1 &&
-					 parentFolderName.IndexOf("Outbox")==-1) )	{
-
-					// Flag this Post as now associated with a Task
-					Connect.db.SetProperty( Item, "Categories", "Galvotro Task" );
-
-					Connect.db.AddItemAssociation( linkedTask, Item, "tasklink" );
-					// The dolink association is removed right after the tasklink is added, so the
-					// task carries only the tasklink to this post.
-					Connect.db.DeleteDolinkAssociation( linkedTask );
-
-					Outlook.MAPIFolder parentFolderProperty = Connect.db.GetParentFolderPropertyOf( Item );
-					// Falls back to the item's real parent folder when no folder property has been
-					// stored.
-					if (parentFolderProperty == null)
-						parentFolderProperty = ItemDatabase.GetParentFolderOf( Item );
-
-					if (parentFolderProperty != null)
-						ItemDatabase.SetOutlookProperty(linkedTask, "PostFolder", parentFolderProperty.Name, true, Type.Missing );
-
-					// Both items are marked changed so that Outlook saves the new links and
-					// properties.
-					Changed( linkedTask );
-					this.Changed( );
-
-					bCreated = true;
-
-					FolderEventHandler.ProcessImmediateFolderEvent( Item );
-					FolderEventHandler.ProcessImmediateFolderEvent( linkedTask );
-				}
+			} finally {
+				Connect.db.UnlockDatabase( );
 			}
-
-			Connect.db.UnlockDatabase( );
 
 			return linkedTask;
 		}

@@ -402,6 +402,11 @@ namespace Galvotro
             if (guid != null && topic != null)
             {
                 ArrayList guids = FindConversationItemsByTopic(topic);
+                if (guids == null)
+                {
+                    // No rows for the topic, or a read error: there is nothing to delete.
+                    guids = new ArrayList();
+                }
 
                 // The list comes back newest id first, so once the item's own guid is met, that
                 // entry and every entry after it (older ids for the same topic) are deleted.
@@ -1122,45 +1127,50 @@ namespace Galvotro
 
             object retval = null;
 
-            // The outer lock is held across the nested lookups, which re-enter it on the same
-            // thread.
-            Connect.logMessage("LocateItemFromItem(" + assoctype + ") calling GetGuid()");
-            String itemGuid = GetGuidWithoutUpdating(item);
-
-            if (itemGuid != null)
+            try
             {
-                // Deal with the special case in which this item needed updating, but wasn't present in the
-                // folder tracking queue for updates, when running in default mode.
-                FolderEventHandler.ProcessFolderTrackingQueue(item, itemGuid);
+                // The outer lock is held across the nested lookups, which re-enter it on the same
+                // thread.
+                Connect.logMessage("LocateItemFromItem(" + assoctype + ") calling GetGuid()");
+                String itemGuid = GetGuidWithoutUpdating(item);
 
-                ArrayList items = LocateAllItemsFromGuid(itemGuid, assoctype);
-                if (items != null)
+                if (itemGuid != null)
                 {
-                    try
+                    // Deal with the special case in which this item needed updating, but wasn't present in the
+                    // folder tracking queue for updates, when running in default mode.
+                    FolderEventHandler.ProcessFolderTrackingQueue(item, itemGuid);
+
+                    ArrayList items = LocateAllItemsFromGuid(itemGuid, assoctype);
+                    if (items != null)
                     {
-                        // The candidates are walked from the end of the list backwards, and the
-                        // first one that maps to an item not marked deleted is returned. When a
-                        // mapped item is marked deleted, retval is reset to null so the loop goes
-                        // on to the next candidate.
-                        for (int i = items.Count - 1; (i >= 0) && (retval == null); i--)
+                        try
                         {
-                            Connect.logMessage("LocateItemFromItem: MapGuidToItem with IsDeletedTest " + i + " of " + items.Count);
-                            if (MapGuidToItem(items[i] as string, out retval) &&
-                                IsDeletedItem(retval))
+                            // The candidates are walked from the end of the list backwards, and the
+                            // first one that maps to an item not marked deleted is returned. When a
+                            // mapped item is marked deleted, retval is reset to null so the loop goes
+                            // on to the next candidate.
+                            for (int i = items.Count - 1; (i >= 0) && (retval == null); i--)
                             {
-                                retval = null;
+                                Connect.logMessage("LocateItemFromItem: MapGuidToItem with IsDeletedTest " + i + " of " + items.Count);
+                                if (MapGuidToItem(items[i] as string, out retval) &&
+                                    IsDeletedItem(retval))
+                                {
+                                    retval = null;
+                                }
                             }
                         }
-                    }
-                    catch (Exception e)
-                    {
+                        catch (Exception e)
+                        {
 
-                        Connect.logMessage("ItemDatabase.LocateItemFromItem: " + e.ToString());
+                            Connect.logMessage("ItemDatabase.LocateItemFromItem: " + e.ToString());
+                        }
                     }
                 }
             }
-
-            UnlockDatabase();
+            finally
+            {
+                UnlockDatabase();
+            }
 
             return (retval);
         }
@@ -1255,45 +1265,50 @@ namespace Galvotro
         {
             LockDatabase();
 
-            // Any previous value is removed first, so SetProperty leaves exactly one row for the
-            // name. This call also gives the item a lasting id if it had none.
-            DeleteProperty(item, name);
-
             bool success = false;
 
-            Connect.logMessage("SetProperty() calling GetGuid()");
-            String guid = GetGuid(item);
-            if (guid != null)
+            try
             {
-                String ds = String.Format("SetProperty: GUID {0}, Property '{1}' = '{2}'",
-                    guid, name, val);
-                Connect.logMessage(ds);
-                OdbcCommand st = dbConn.CreateCommand();
-                try
-                {
-                    st.CommandText = "INSERT INTO properties (id, guid, name, value) values (NULL, ?, ?, ?)";
-                    AddParameter(st, guid);
-                    AddParameter(st, name);
-                    AddParameter(st, val);
-                    st.ExecuteNonQuery();
-                    success = true;
-                }
-                catch (Exception e)
-                {
-                    String s = String.Format("SetProperty INSERT guid={0} name={1} value={2}\n{3}\n", guid, name, val, e.ToString());
-                    Connect.logMessage(s);
-                }
-                finally
-                {
-                    st.Dispose(); st = null;
-                }
-            }
-            else
-            {
-                Connect.logMessage("SetProperty: Unable to find GUID");
-            }
+                // Any previous value is removed first, so SetProperty leaves exactly one row for the
+                // name. This call also gives the item a lasting id if it had none.
+                DeleteProperty(item, name);
 
-            UnlockDatabase();
+                Connect.logMessage("SetProperty() calling GetGuid()");
+                String guid = GetGuid(item);
+                if (guid != null)
+                {
+                    String ds = String.Format("SetProperty: GUID {0}, Property '{1}' = '{2}'",
+                        guid, name, val);
+                    Connect.logMessage(ds);
+                    OdbcCommand st = dbConn.CreateCommand();
+                    try
+                    {
+                        st.CommandText = "INSERT INTO properties (id, guid, name, value) values (NULL, ?, ?, ?)";
+                        AddParameter(st, guid);
+                        AddParameter(st, name);
+                        AddParameter(st, val);
+                        st.ExecuteNonQuery();
+                        success = true;
+                    }
+                    catch (Exception e)
+                    {
+                        String s = String.Format("SetProperty INSERT guid={0} name={1} value={2}\n{3}\n", guid, name, val, e.ToString());
+                        Connect.logMessage(s);
+                    }
+                    finally
+                    {
+                        st.Dispose(); st = null;
+                    }
+                }
+                else
+                {
+                    Connect.logMessage("SetProperty: Unable to find GUID");
+                }
+            }
+            finally
+            {
+                UnlockDatabase();
+            }
 
             return success;
         }
@@ -1309,55 +1324,60 @@ namespace Galvotro
         {
             LockDatabase();
 
-            // All existing values for the name are replaced. Each list element becomes its own row
-            // with the same guid and name.
-            DeleteProperty(item, name);
-
             // Starts true, so an empty list still reports success after the old values are
             // removed.
             bool success = true;
 
-            Connect.logMessage("SetProperty() calling GetGuid()");
-            String guid = GetGuid(item);
-            if (guid != null)
+            try
             {
-                Connect.logMessage(String.Format("SetProperty: GUID {0}, Property '{1}' = '{2}'",
-                    guid, name, val));
-                OdbcCommand st = dbConn.CreateCommand();
-                try
+                // All existing values for the name are replaced. Each list element becomes its own row
+                // with the same guid and name.
+                DeleteProperty(item, name);
+
+                Connect.logMessage("SetProperty() calling GetGuid()");
+                String guid = GetGuid(item);
+                if (guid != null)
                 {
-                    // Inserting stops at the first failure, and rows already inserted stay in
-                    // place. A non-string element is stored as an empty string, because `as
-                    // string` gives null and AddParameter maps null to "".
-                    for (int i = 0; success && (i < val.Count); i++)
+                    Connect.logMessage(String.Format("SetProperty: GUID {0}, Property '{1}' = '{2}'",
+                        guid, name, val));
+                    OdbcCommand st = dbConn.CreateCommand();
+                    try
                     {
-                        st.Parameters.Clear();
-                        st.CommandText = "INSERT INTO properties (id, guid, name, value) values (NULL, ?, ?, ?)";
-                        AddParameter(st, guid);
-                        AddParameter(st, name);
-                        AddParameter(st, val[i] as string);
-                        if (st.ExecuteNonQuery() == 0)
+                        // Inserting stops at the first failure, and rows already inserted stay in
+                        // place. A non-string element is stored as an empty string, because `as
+                        // string` gives null and AddParameter maps null to "".
+                        for (int i = 0; success && (i < val.Count); i++)
                         {
-                            success = false;
+                            st.Parameters.Clear();
+                            st.CommandText = "INSERT INTO properties (id, guid, name, value) values (NULL, ?, ?, ?)";
+                            AddParameter(st, guid);
+                            AddParameter(st, name);
+                            AddParameter(st, val[i] as string);
+                            if (st.ExecuteNonQuery() == 0)
+                            {
+                                success = false;
+                            }
                         }
                     }
+                    catch (Exception e)
+                    {
+                        Connect.logMessage(String.Format("SetProperty INSERT guid={0} name={1} value={2}\n{3}\n", guid, name, val, e.ToString()));
+                        success = false;
+                    }
+                    finally
+                    {
+                        st.Dispose(); st = null;
+                    }
                 }
-                catch (Exception e)
+                else
                 {
-                    Connect.logMessage(String.Format("SetProperty INSERT guid={0} name={1} value={2}\n{3}\n", guid, name, val, e.ToString()));
-                    success = false;
-                }
-                finally
-                {
-                    st.Dispose(); st = null;
+                    Connect.logMessage("SetProperty: Unable to find GUID");
                 }
             }
-            else
+            finally
             {
-                Connect.logMessage("SetProperty: Unable to find GUID");
+                UnlockDatabase();
             }
-
-            UnlockDatabase();
 
             return success;
         }
@@ -1367,47 +1387,53 @@ namespace Galvotro
             LockDatabase();
 
             String propVal = null;
+            String guid = null;
 
-            Connect.logMessage("GetProperty() calling GetGuid()");
-            String guid = GetGuid(item);
-            if (guid != null)
+            try
             {
-                OdbcCommand st = dbConn.CreateCommand();
-                st.CommandText = "SELECT value FROM properties WHERE guid=? AND name=?";
-                AddParameter(st, guid);
-                AddParameter(st, name);
-                OdbcDataReader r = null;
-
-                try
+                Connect.logMessage("GetProperty() calling GetGuid()");
+                guid = GetGuid(item);
+                if (guid != null)
                 {
-                    r = st.ExecuteReader();
+                    OdbcCommand st = dbConn.CreateCommand();
+                    st.CommandText = "SELECT value FROM properties WHERE guid=? AND name=?";
+                    AddParameter(st, guid);
+                    AddParameter(st, name);
+                    OdbcDataReader r = null;
 
-                    if (r.Read())
+                    try
                     {
-                        propVal = r.GetString(0);
-                    }
-                }
-                catch (Exception e)
-                {
-                    String s = String.Format("GetProperty id={0} name={1}\n{2}\n", guid, name, e.ToString());
-                    Connect.logMessage(s);
-                }
-                finally
-                {
-                    if( r != null )
-                    {
-                        r.Close();
-                    }
-                }
+                        r = st.ExecuteReader();
 
-                st.Dispose(); st = null;
+                        if (r.Read())
+                        {
+                            propVal = r.GetString(0);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        String s = String.Format("GetProperty id={0} name={1}\n{2}\n", guid, name, e.ToString());
+                        Connect.logMessage(s);
+                    }
+                    finally
+                    {
+                        if( r != null )
+                        {
+                            r.Close();
+                        }
+                    }
+
+                    st.Dispose(); st = null;
+                }
+                else
+                {
+                    Connect.logMessage("GetProperty: Unable to find GUID for item " + item);
+                }
             }
-            else
+            finally
             {
-                Connect.logMessage("GetProperty: Unable to find GUID for item " + item);
+                UnlockDatabase();
             }
-
-            UnlockDatabase();
 
             Connect.logMessage(String.Format("GetProperty: Item = '{0}' (GUID {1}):  Property '{2}' = '{3}'",
                     item as string, guid, name, propVal != null ? propVal : "*Not Found*"));
@@ -1419,52 +1445,57 @@ namespace Galvotro
         {
             LockDatabase();
 
-            Connect.logMessage("GetProperty() calling GetGuid()");
-            String guid = GetGuid(item);
-
             ArrayList propList = new ArrayList();
 
-            if (guid != null)
+            try
             {
-                Connect.logMessage(String.Format("GetProperty: Item = '{0}' (GUID {1}):  Property '{2}'",
-                        item as string, guid, name));
+                Connect.logMessage("GetProperty() calling GetGuid()");
+                String guid = GetGuid(item);
 
-                OdbcCommand st = dbConn.CreateCommand();
-                st.CommandText = "SELECT value FROM properties WHERE guid=? AND name=?";
-                AddParameter(st, guid);
-                AddParameter(st, name);
-                OdbcDataReader r = null;
-
-                try
+                if (guid != null)
                 {
-                    r = st.ExecuteReader();
-                    while (r.Read())
+                    Connect.logMessage(String.Format("GetProperty: Item = '{0}' (GUID {1}):  Property '{2}'",
+                            item as string, guid, name));
+
+                    OdbcCommand st = dbConn.CreateCommand();
+                    st.CommandText = "SELECT value FROM properties WHERE guid=? AND name=?";
+                    AddParameter(st, guid);
+                    AddParameter(st, name);
+                    OdbcDataReader r = null;
+
+                    try
                     {
-                        String propVal = r.GetString(0);
-                        propList.Add(propVal);
+                        r = st.ExecuteReader();
+                        while (r.Read())
+                        {
+                            String propVal = r.GetString(0);
+                            propList.Add(propVal);
+                        }
                     }
-                }
-                catch (Exception e)
-                {
-                    String s = String.Format("GetProperty id={0} name={1}\n{2}\n", guid, name, e.ToString());
-                    Connect.logMessage(s);
-                }
-                finally
-                {
-                    if( r != null )
+                    catch (Exception e)
                     {
-                        r.Close();
+                        String s = String.Format("GetProperty id={0} name={1}\n{2}\n", guid, name, e.ToString());
+                        Connect.logMessage(s);
                     }
-                }
+                    finally
+                    {
+                        if( r != null )
+                        {
+                            r.Close();
+                        }
+                    }
 
-                st.Dispose(); st = null;
+                    st.Dispose(); st = null;
+                }
+                else
+                {
+                    Connect.logMessage("GetProperty: Unable to find GUID for item " + item);
+                }
             }
-            else
+            finally
             {
-                Connect.logMessage("GetProperty: Unable to find GUID for item " + item);
+                UnlockDatabase();
             }
-
-            UnlockDatabase();
 
             // An empty result and a read failure both come back as null, so callers cannot tell
             // them apart.
@@ -1508,33 +1539,39 @@ namespace Galvotro
             LockDatabase();
 
             bool goodwork = false;
-            Connect.logMessage("DeleteProperty() calling GetGuid()");
-            String guid = GetGuid(item);
-            if (guid != null)
+
+            try
             {
-                Connect.logMessage(String.Format("DeleteProperty: Item = '{0}' (GUID {1}, Property '{2}'",
-                        item as string, guid, name));
-                OdbcCommand st = dbConn.CreateCommand();
-
-                try
+                Connect.logMessage("DeleteProperty() calling GetGuid()");
+                String guid = GetGuid(item);
+                if (guid != null)
                 {
-                    st.CommandText = "DELETE FROM properties WHERE guid=? AND name=?";
-                    AddParameter(st, guid);
-                    AddParameter(st, name);
-                    goodwork = (st.ExecuteNonQuery() != 0);
-                }
-                catch (Exception)
-                {
-                }
+                    Connect.logMessage(String.Format("DeleteProperty: Item = '{0}' (GUID {1}, Property '{2}'",
+                            item as string, guid, name));
+                    OdbcCommand st = dbConn.CreateCommand();
 
-                st.Dispose(); st = null;
+                    try
+                    {
+                        st.CommandText = "DELETE FROM properties WHERE guid=? AND name=?";
+                        AddParameter(st, guid);
+                        AddParameter(st, name);
+                        goodwork = (st.ExecuteNonQuery() != 0);
+                    }
+                    catch (Exception)
+                    {
+                    }
+
+                    st.Dispose(); st = null;
+                }
+                else
+                {
+                    Connect.logMessage("DeleteProperty: Unable to find GUID for item " + item);
+                }
             }
-            else
+            finally
             {
-                Connect.logMessage("DeleteProperty: Unable to find GUID for item " + item);
+                UnlockDatabase();
             }
-
-            UnlockDatabase();
 
             return goodwork;
         }
@@ -2956,8 +2993,8 @@ namespace Galvotro
             }
 
             /// <summary>
-            /// Reading the flag also clears it, so each BlockVacuum triggers at most one restart or
-            /// break.
+            /// Reading leaves the flag set until the next pass clears it, so a step loop that breaks
+            /// on it is followed by a restart.
             /// </summary>
             private bool TestVacuumReset()
             {
@@ -2966,7 +3003,6 @@ namespace Galvotro
                 vacuumLock.WaitOne();
 
                 retval = bVacuumReset;
-                bVacuumReset = false;
 
                 vacuumLock.ReleaseMutex();
 
@@ -3023,6 +3059,10 @@ namespace Galvotro
                     if( r != null )
                     {
                         r.Close();
+                    }
+                    if( st != null )
+                    {
+                        st.Dispose();
                     }
                 }
 
@@ -3111,6 +3151,7 @@ namespace Galvotro
                     {
                         r.Close();
                     }
+                    st.Dispose();
                     m_db.UnlockDatabase();
                 }
             }
@@ -3143,6 +3184,7 @@ namespace Galvotro
                     {
                         r.Close();
                     }
+                    st.Dispose();
                     m_db.UnlockDatabase();
                 }
             }
@@ -3183,6 +3225,7 @@ namespace Galvotro
                     {
                         r.Close();
                     }
+                    st.Dispose();
                 }
 
                 m_db.UnlockDatabase();
@@ -3220,8 +3263,7 @@ namespace Galvotro
                         }
 
                         // A continue starts the pass again from step 1. A break inside a step loop
-                        // consumes the flag, so the check that follows a break only restarts if
-                        // another block has arrived since.
+                        // leaves the flag set, so the check that follows the break restarts too.
                         if (TestVacuumReset()) continue;
 
                         Connect.logMessage("RunVacuum() step 1: Fetching all item IDs");
@@ -3478,6 +3520,7 @@ namespace Galvotro
                     }
 
                     object val = GalvotroKey.GetValue("AllowVacuum");
+                    GalvotroKey.Close();
                     if (val != null)
                     {
                         int value = (int)val;
@@ -3493,6 +3536,10 @@ namespace Galvotro
 
             public void VacuumManually()
             {
+                // The background worker shares the lists, so it is stopped for the run and started
+                // again after it.
+                bool backgroundWasRunning = Stop();
+
                 m_ItemRecords.Clear();
                 m_RecordIds.Clear();
                 m_GuidList.Clear();
@@ -3538,6 +3585,11 @@ namespace Galvotro
                 {
                     step = total - m_RecordIds.Count + 1;
                     notifyEvent("Removing dangling " + step + " of " + total);
+                }
+
+                if (backgroundWasRunning)
+                {
+                    Start();
                 }
 
                 // A null notification marks the end of the run. Clearing m_ManualThread lets the

@@ -98,15 +98,14 @@ namespace Galvotro
             else
             {
                 DateTime today = DateTime.Today;
-                TimeSpan difference = date - today;
-                // Days counts whole days only. A date later today, say today 15:00, gives 0 and
-                // reads "Today". A past time today has a negative span under a day, truncates to
-                // 0, and also reads "Today".
+                TimeSpan difference = date.Date - today;
+                // Days counts calendar days, so any time today, earlier or later, gives 0 and
+                // reads "Today", and any time yesterday gives -1.
                 int days = (int) difference.Days;
-                // Only the next seven days get a word. Past dates and dates more than 7 days ahead
-                // fall back to the short date string, which ToDate parses back because it starts
-                // with a digit.
-                if (days < 0 || days > 7)
+                // Only today and the six days after it get a word. Past dates and dates 7 or more
+                // days ahead fall back to the short date string, which ToDate parses back because
+                // it starts with a digit.
+                if (days < 0 || days > 6)
                     output = date.ToShortDateString();
                 else if (days == 0)
                     output = "Today";
@@ -115,8 +114,7 @@ namespace Galvotro
                 else
                 {
                     // Adds the day gap to today's weekday and wraps modulo 7. For example, Friday
-                    // (5) plus 3 days gives 8 % 7 = 1, Monday. When days is 7 the result is
-                    // today's own weekday name.
+                    // (5) plus 3 days gives 8 % 7 = 1, Monday.
                     int offset = ((int) today.DayOfWeek + days) % 7;
                     switch (offset)
                     {
@@ -243,7 +241,10 @@ namespace Galvotro
                 if (s != null && s != "")
                 {
                     // Keeps the new task so Dispose can release its COM reference, and records its
-                    // guid in the shared, synchronized list that every toolbar uses.
+                    // guid in the shared, synchronized list that every toolbar uses. A task kept
+                    // from an earlier click is released first.
+                    if (TaskBeingCreated != null)
+                        Connect.ReleaseComObject(TaskBeingCreated, "TaskBeingCreated");
                     TaskBeingCreated = Parent.OpenOtherItemForEdit();
                     tasksBeingCreated.Add(Connect.db.GetGuidWithoutUpdating(TaskBeingCreated));
                 }

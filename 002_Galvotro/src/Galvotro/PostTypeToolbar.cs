@@ -159,9 +159,10 @@ namespace Galvotro
                             {
                                 t.AddItem(Connect.db.MapContactGuidToName(guid), System.Reflection.Missing.Value);
                             }
-                            // Combo indices start at 1, so this selects the first contact. It is
-                            // also reached when the list is empty.
-                            t.ListIndex = 1;
+                            // Combo indices start at 1, so this selects the first contact. An
+                            // empty list has nothing to select.
+                            if (contacts.Count > 0)
+                                t.ListIndex = 1;
                         }
                     }
 				}

@@ -166,11 +166,12 @@ namespace Galvotro
                 }
 
                 // The link is removed before the task is deleted, so no association points to a
-                // deleted item. Close discards, so the deleted task is not saved again.
+                // deleted item. The window is closed first, discarding, so the task is not saved
+                // again and Close does not meet a deleted item.
                 Connect.db.DeleteDolinkAssociation(task);
 
-                task.Delete();
                 task.Close(Outlook.OlInspectorClose.olDiscard);
+                task.Delete();
             }
         }
 

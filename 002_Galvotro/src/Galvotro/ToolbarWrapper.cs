@@ -141,6 +141,7 @@ namespace Galvotro {
 						continue;
 					}
 				}
+				Connect.ReleaseComObject( sci, "SafeContactItem" );
 				// rs stays null when who is null, so the dialog opens with no preselected names.
 				rs = rmail.Recipients;
 			}
