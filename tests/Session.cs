@@ -34,24 +34,33 @@ namespace Galvotro.Tests
 		{
 			if (fresh)
 				Fresh();
+			OnThread(() =>
+			{
+				using (Boxes boxes = new Boxes(answer ?? ((caption, text) => DialogResult.Yes), onForm))
+				{
+					Session session = new Session { Boxes = boxes };
+					session.Load(windows);
+					try
+					{
+						job(session);
+					}
+					finally
+					{
+						session.Unload();
+					}
+				}
+			});
+		}
+
+		/// <summary>Runs the action on an STA thread of its own and throws what it throws.</summary>
+		private static void OnThread(Action action)
+		{
 			Exception failure = null;
 			Thread thread = new Thread(() =>
 			{
 				try
 				{
-					using (Boxes boxes = new Boxes(answer ?? ((caption, text) => DialogResult.Yes), onForm))
-					{
-						Session session = new Session { Boxes = boxes };
-						session.Load(windows);
-						try
-						{
-							job(session);
-						}
-						finally
-						{
-							session.Unload();
-						}
-					}
+					action();
 				}
 				catch (Exception e)
 				{
@@ -125,24 +134,11 @@ namespace Galvotro.Tests
 		{
 			Unload();
 			unloaded = false;
-			Exception failure = null;
-			Thread thread = new Thread(() =>
+			OnThread(() =>
 			{
-				try
-				{
-					using (new Boxes((caption, text) => DialogResult.Yes))
-						Load(true);
-				}
-				catch (Exception e)
-				{
-					failure = e;
-				}
+				using (new Boxes((caption, text) => DialogResult.Yes))
+					Load(true);
 			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
-			thread.Join();
-			if (failure != null)
-				ExceptionDispatchInfo.Capture(failure).Throw();
 		}
 
 		public MAPIFolder Folder(OlDefaultFolders folder)
