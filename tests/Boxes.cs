@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace Galvotro.Tests
 {
 	/// <summary>
-	/// Answers the modal windows a job raises on the calling thread: a Windows Forms timer, ticking
+	/// Answers the modal windows the add-in raises on the calling thread: a Windows Forms timer, ticking
 	/// inside the modal loop, records each message box as "Caption: text" and presses the button that
 	/// answer picks (OK or the default when it gives None); other forms go to onForm.
 	/// </summary>

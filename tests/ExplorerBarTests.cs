@@ -9,7 +9,7 @@ using Xunit;
 namespace Galvotro.Tests
 {
 	/// <summary>
-	/// Job 6: the GalvotroBar's buttons, clicked on a selection in the explorer.
+	/// The GalvotroBar's buttons, clicked on a selection in the explorer.
 	/// </summary>
 	public class ExplorerBarTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 namespace Galvotro.Tests
 {
 	/// <summary>
-	/// The public helpers the jobs rest on.
+	/// The add-in's public helpers: subject trimming, dates, lists, task status and priority, the semaphore.
 	/// </summary>
 	public class HelperTests
 	{

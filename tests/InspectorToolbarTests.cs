@@ -7,7 +7,7 @@ using Xunit;
 namespace Galvotro.Tests
 {
 	/// <summary>
-	/// The toolbars of the item windows and the item events (jobs 7 to 10), as the user meets them.
+	/// The toolbars of the item windows and the item events, as the user meets them.
 	/// </summary>
 	public class InspectorToolbarTests
 	{

@@ -30,7 +30,7 @@ namespace Galvotro.Tests
 		private Array custom = new object[0];
 		private bool unloaded;
 
-		public static void Run(Action<Session> job, Func<string, string, DialogResult> answer = null, Action<Form> onForm = null, bool fresh = true, bool windows = true)
+		public static void Run(Action<Session> test, Func<string, string, DialogResult> answer = null, Action<Form> onForm = null, bool fresh = true, bool windows = true)
 		{
 			if (fresh)
 				Fresh();
@@ -42,7 +42,7 @@ namespace Galvotro.Tests
 					session.Load(windows);
 					try
 					{
-						job(session);
+						test(session);
 					}
 					finally
 					{
