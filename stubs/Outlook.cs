@@ -225,7 +225,7 @@ namespace Microsoft.Office.Interop.Outlook
 								break;
 						}
 						catch (Exception) {
-							// not a managed assembly (libuser32.so's neighbours, native dlls)
+							// not a managed assembly (a native dll)
 						}
 					}
 				}
@@ -717,7 +717,7 @@ namespace Microsoft.Office.Interop.Outlook
 		public IEnumerator GetEnumerator() { return Snapshot().GetEnumerator(); }
 		internal MAPIFolder[] Snapshot() { lock (list) return list.ToArray(); }
 
-		// Type: an OlDefaultFolders value naming the kind of folder; missing = same kind as the parent.
+		// Type: an OlItemType, or an OlDefaultFolders value naming the kind of folder; missing = same kind as the parent.
 		public MAPIFolder Add(string Name, object Type)
 		{
 			OlItemType itemType;

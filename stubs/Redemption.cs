@@ -39,7 +39,7 @@ namespace Redemption
 					id = 0x8000 + ids.Count;
 					ids[key] = id;
 				}
-				return unchecked(id << 16);
+				return id << 16;
 			}
 		}
 
@@ -201,7 +201,7 @@ namespace Redemption
 			if (name == null)
 				throw new COMException("A recipient needs a name.", unchecked((int)0x80070057));
 			if (mail != null) {
-				MAPIFolder contacts = ((MAPIFolder)mail.Parent).Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
+				MAPIFolder contacts = mail.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
 				foreach (object o in contacts.Items) {
 					ContactItem c = o as ContactItem;
 					if (c == null)
