@@ -127,7 +127,7 @@ namespace Galvotro
 
 		public static void logMessage(string msg)
 		{
-			// if logging not enabled, just returnx
+			// if logging not enabled, just return
 			if (!Connect.gbLogEnabled)
 				return;
 
@@ -142,14 +142,13 @@ namespace Galvotro
 					sw = new StreamWriter("c:/galvotro.log", true);
 					// get current time
 					tod = DateTime.Now;
-					// set time, my name and 
+					// write time, thread name and message
 					sw.Write(tod.Hour.ToString("00")  + ":" + tod.Minute.ToString("00") + ":" + tod.Second.ToString("00") + "." + tod.Millisecond.ToString("000") + "(" + Thread.CurrentThread.Name + "): " + msg + "\n");
 					sw.Close();
 				}
 				catch (System.Exception)
 				{
-					int xxx = 1;
-					xxx++;
+					// a failed log write is dropped
 				}
 			}
 			finally {
@@ -547,8 +546,7 @@ namespace Galvotro
                     Microsoft.Office.Interop.Outlook.MAPIFolder outlookRootFolder = null;
                     foreach (MAPIFolder folder in olNS.Folders)
 					{
-						string FolderName = folder.Name;
-						logMessage("Connect.AddScratchPadFolder: looking at folder " + FolderName + (folder.IsSharePointFolder ? "" : " not") + " sharepoint, full path \"" + folder.FullFolderPath + "\"");
+						logMessage("Connect.AddScratchPadFolder: looking at folder " + folder.Name + (folder.IsSharePointFolder ? "" : " not") + " sharepoint, full path \"" + folder.FullFolderPath + "\"");
 
 						if (outlookRootFolder == null)
 						{
@@ -600,12 +598,12 @@ namespace Galvotro
         {
             try
             {
-                string userName = "Personal Folders";
+                string searchScope = "Personal Folders";
                 string searchString = "%thismonth(\"urn:schemas:httpmail:date\")% OR %lastmonth(\"urn:schemas:httpmail:date\")%";
                 // The search scope is the "Personal Folders" store, and the filter keeps items
                 // dated this month or last month. Saving it creates the "Recently Sent" search
                 // folder, and saving again when it already exists throws and is logged.
-                Microsoft.Office.Interop.Outlook.Search recentlySentSearch = getApp().AdvancedSearch(userName, searchString, false, "Recently Sent");
+                Microsoft.Office.Interop.Outlook.Search recentlySentSearch = getApp().AdvancedSearch(searchScope, searchString, false, "Recently Sent");
                 recentlySentSearch.Save("Recently Sent");
             }
             catch (System.Exception ex)
@@ -769,10 +767,9 @@ namespace Galvotro
 
                             try
                             {
-                                string docXml = doc.OuterXml;
                                 // The XML is assigned before Apply and Save, because Save persists
                                 // the view definition that is current at that moment.
-                                galvotroTaskView.XML = docXml;
+                                galvotroTaskView.XML = doc.OuterXml;
                                 galvotroTaskView.Apply();
 								galvotroTaskView.Save();
                             }
@@ -815,12 +812,12 @@ namespace Galvotro
 				// only when it does not have them yet.
 				if (activeTaskView != null)
 				{
-					string simpleListXml = activeTaskView.XML;
-					if (simpleListXml != null)
+					string activeTaskViewXml = activeTaskView.XML;
+					if (activeTaskViewXml != null)
 					{
 						//See http://msdn.microsoft.com/en-us/library/microsoft.office.interop.outlook.view_members.aspx
 						XmlDocument doc = new XmlDocument();
-						doc.LoadXml(simpleListXml);
+						doc.LoadXml(activeTaskViewXml);
 
 						XmlNode root = doc.DocumentElement;
 						XmlNode newNode = null;
@@ -833,31 +830,30 @@ namespace Galvotro
 						addNodeItem(doc, newNode, "type", "string");
 						addNodeItem(doc, newNode, "width", "75");
 						addNodeItem(doc, newNode, "style", alignLeftStyle);
-						addNodeItem(doc, newNode, "prop", "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/PostFolder");
+						addNodeItem(doc, newNode, "prop", userPropSchema + "PostFolder");
 
 						newNode = root.AppendChild(doc.CreateElement("column"));
 						addNodeItem(doc, newNode, "heading", "PostConversation");
 						addNodeItem(doc, newNode, "type", "string");
 						addNodeItem(doc, newNode, "width", "100");
 						addNodeItem(doc, newNode, "style", alignLeftStyle);
-						addNodeItem(doc, newNode, "prop", "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/PostConversation");
+						addNodeItem(doc, newNode, "prop", userPropSchema + "PostConversation");
 						try
 						{
-							string docXml = doc.OuterXml;
-							activeTaskView.XML = docXml;
+							activeTaskView.XML = doc.OuterXml;
 							activeTaskView.Apply();
 							activeTaskView.Save();
 						}
 						catch (System.Exception ex)
 						{
-							logMessage("Connect.AddGalvotroTaskView 6: " + ex);
+							logMessage("Connect.AddActiveTasksView: " + ex);
 						}
 					}
 				}
 			}
 			catch (System.Exception ex)
 			{
-				logMessage("Connect.AddTaskListView: " + ex);
+				logMessage("Connect.AddActiveTasksView: " + ex);
 			}
 		}
 
@@ -891,12 +887,11 @@ namespace Galvotro
                             addNodeItem(doc, newNode, "type", "string");                //i4,string,boolean,datetime
                             addNodeItem(doc, newNode, "width", "100");
                             addNodeItem(doc, newNode, "style", alignLeftStyle);
-                            addNodeItem(doc, newNode, "prop", "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/PostContact");
+                            addNodeItem(doc, newNode, "prop", userPropSchema + "PostContact");
 
                             try
                             {
-                                string docXml = doc.OuterXml;
-                                galvotroPostView.XML = docXml;
+                                galvotroPostView.XML = doc.OuterXml;
                                 galvotroPostView.Apply();
                                 galvotroPostView.Save();
                             }
@@ -1031,7 +1026,7 @@ namespace Galvotro
 
         private void Explorers_NewExplorer(Explorer Explorer)
         {
-            ExplorerEventHandler myExplorerEventHandler = new ExplorerEventHandler(Explorer, this);
+            new ExplorerEventHandler(Explorer, this);
         }
 
         private void addPropertyPage(Microsoft.Office.Interop.Outlook.PropertyPages pages)
@@ -1051,15 +1046,15 @@ namespace Galvotro
             Type type = typeof(System.Object);
             // The path to System.Windows.Forms.dll is built from the mscorlib CodeBase, so this
             // relies on both assemblies sitting in the same framework directory.
-            string s = Regex.Replace(type.Assembly.CodeBase, @"mscorlib.dll", @"System.Windows.Forms.dll");
-            s = Regex.Replace(s, @"file:///", @"");
-            s = System.Reflection.AssemblyName.GetAssemblyName(s).FullName;
+            string formsAssemblyName = Regex.Replace(type.Assembly.CodeBase, @"mscorlib.dll", @"System.Windows.Forms.dll");
+            formsAssemblyName = Regex.Replace(formsAssemblyName, @"file:///", @"");
+            formsAssemblyName = System.Reflection.AssemblyName.GetAssemblyName(formsAssemblyName).FullName;
             // UnsafeNativeMethods is an internal Forms type. It is reached by reflection to call
-            // IOleObject.GetClientSite on the page. If the type or the method is missing, type2 or
-            // objType is null and the next line throws.
-            Type type2 = System.Type.GetType(Assembly.CreateQualifiedName(s, @"System.Windows.Forms.UnsafeNativeMethods"));
-            Type objType = type2.GetNestedType("IOleObject");
-            System.Reflection.MethodInfo getclientsite = objType.GetMethod("GetClientSite");
+            // IOleObject.GetClientSite on the page. If the type or the method is missing,
+            // unsafeNativeMethodsType or oleObjectType is null and the next line throws.
+            Type unsafeNativeMethodsType = System.Type.GetType(Assembly.CreateQualifiedName(formsAssemblyName, @"System.Windows.Forms.UnsafeNativeMethods"));
+            Type oleObjectType = unsafeNativeMethodsType.GetNestedType("IOleObject");
+            System.Reflection.MethodInfo getclientsite = oleObjectType.GetMethod("GetClientSite");
             // The result is null when the page has no client site or the site is not an Outlook
             // PropertyPageSite.
             Microsoft.Office.Interop.Outlook.PropertyPageSite site = getclientsite.Invoke(page, null) as Microsoft.Office.Interop.Outlook.PropertyPageSite;
@@ -1094,20 +1089,20 @@ namespace Galvotro
             {
                 try
                 {
-                    Microsoft.Office.Interop.Outlook.MAPIFolder cf = Connect.olNS.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderContacts);
-                    if (cf != null)
+                    Microsoft.Office.Interop.Outlook.MAPIFolder contactsFolder = Connect.olNS.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderContacts);
+                    if (contactsFolder != null)
                     {
                         // The three email address fields are tried in order, and the first match
                         // wins. The address is placed inside double quotes without escaping, so an
                         // address containing a quote makes Find throw, and the result is null.
-                        testContact = cf.Items.Find("[email1Address]=\"" + r.Address + "\"") as ContactItem;
+                        testContact = contactsFolder.Items.Find("[email1Address]=\"" + r.Address + "\"") as ContactItem;
                         if (testContact == null)
                         {
-                            testContact = cf.Items.Find("[email2Address]=\"" + r.Address + "\"") as ContactItem;
+                            testContact = contactsFolder.Items.Find("[email2Address]=\"" + r.Address + "\"") as ContactItem;
                         }
                         if (testContact == null)
                         {
-                            testContact = cf.Items.Find("[email3Address]=\"" + r.Address + "\"") as ContactItem;
+                            testContact = contactsFolder.Items.Find("[email3Address]=\"" + r.Address + "\"") as ContactItem;
                         }
                     }
                 }

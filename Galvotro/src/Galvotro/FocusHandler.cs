@@ -22,7 +22,7 @@ namespace Galvotro
 
 		public static string UpdateFocus()
 		{
-			string GUID = "";
+			string result = "";
 			
 			ArrayList children;
 			
@@ -44,8 +44,7 @@ namespace Galvotro
 					for(int j = 0; !success && j < children.Count; j++)
 					{
 						Win32Window child = (Win32Window) children[j];
-						String Subject = "Sub&ject:";
-						if(child.Text == Subject) 
+						if(child.Text == "Sub&ject:") 
 						{
 							// success is never set, so the loops do not stop early and every
 							// matching child receives the message.
@@ -55,7 +54,7 @@ namespace Galvotro
 				}
 			}
 
-			return(GUID);
+			return(result);
 		}
 	}
 }

@@ -30,11 +30,10 @@ namespace Galvotro
 			// Outlook item count as different. Equals is overridden without GetHashCode, so
 			// hash-based collections may not find equal entries.
 			ProcessItemData pItem = item as ProcessItemData;
-			bool equals = pItem != null &&
+			return pItem != null &&
 							(pItem.action == action) &&
 							(pItem.item == this.item) &&
 							(pItem.folder == folder);
-			return equals;
 		}
 
 		public void Release()
