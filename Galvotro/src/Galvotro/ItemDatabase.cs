@@ -33,7 +33,7 @@ namespace Galvotro
         // For debugging, monitor the lock depth
         private int lockcount = 0;
 
-        public const int PR_INTERNET_MESSAGE_ID = 271908894;
+        public const int PR_INTERNET_MESSAGE_ID = 0x1035001E;
 
         public ItemDatabase()
         {
@@ -272,7 +272,7 @@ namespace Galvotro
                 }
                 catch (Exception e)
                 {
-                    String message = String.Format("FindConversationItemsByTopic topic={0}\n{1}\n", Quotify(topic), e.ToString());
+                    String message = String.Format("HaveConversationTopicWithItem topic={0}\n{1}\n", Quotify(topic), e.ToString());
                     Connect.logMessage(message);
                 }
                 finally
@@ -350,8 +350,7 @@ namespace Galvotro
         // Topics are stored with their double quotes replaced by <q>
         private String Quotify(String str)
         {
-            String quoted = str.Replace("\"", "<q>");
-            return quoted;
+            return str.Replace("\"", "<q>");
         }
 
         public bool AddConversationTopic(object item)
@@ -361,7 +360,7 @@ namespace Galvotro
 
         public bool AddConversationTopic(object item, String topic)
         {
-            bool found = false;
+            bool added = false;
 
             String guid = GetGuidWithoutUpdating(item);
 
@@ -378,7 +377,7 @@ namespace Galvotro
                     AddParameter(st, Quotify(topic));
                     AddParameter(st, guid);
                     st.ExecuteNonQuery();
-                    found = true;
+                    added = true;
                 }
                 catch (Exception e)
                 {
@@ -390,7 +389,7 @@ namespace Galvotro
 
                 UnlockDatabase();
             }
-            return found;
+            return added;
         }
 
         public bool DeleteConversationByItem(object item)
@@ -434,7 +433,7 @@ namespace Galvotro
 
         public bool DeleteConversationByTopic(string topic, string guid)
         {
-            bool found = false;
+            bool deleted = false;
 
             if (topic != null)
             {
@@ -455,7 +454,7 @@ namespace Galvotro
                         st.CommandText = "DELETE FROM conversations WHERE topic=?";
                         AddParameter(st, Quotify(topic));
                     }
-                    found = (st.ExecuteNonQuery() != 0);
+                    deleted = (st.ExecuteNonQuery() != 0);
                 }
                 catch (Exception)
                 {
@@ -464,7 +463,7 @@ namespace Galvotro
                 st.Dispose(); st = null;
                 UnlockDatabase();
             }
-            return found;
+            return deleted;
         }
 
         /// <summary>
@@ -754,61 +753,58 @@ namespace Galvotro
             bool found = false;
             item = null;
 
-            if (!found)
+            OdbcCommand st = dbConn.CreateCommand();
+            st.CommandText = "SELECT store,entry FROM itemid WHERE guid=?";
+            AddParameter(st, itemGuid);
+            OdbcDataReader r = null;
+
+            try
             {
-                OdbcCommand st = dbConn.CreateCommand();
-                st.CommandText = "SELECT store,entry FROM itemid WHERE guid=?";
-                AddParameter(st, itemGuid);
-                OdbcDataReader r = null;
+                String store, entry;
 
-                try
+                r = st.ExecuteReader();
+
+                if (r.Read())
                 {
-                    String store, entry;
+                    store = r.GetString(0);
+                    entry = r.GetString(1);
 
-                    r = st.ExecuteReader();
-
-                    if (r.Read())
+                    try
                     {
-                        store = r.GetString(0);
-                        entry = r.GetString(1);
-
-                        try
-                        {
-                            // Each lookup logs on and always logs off in the finally, even when
-                            // GetItemFromID throws for a stale mapping.
-                            Connect.olNS.Logon(Missing.Value, Missing.Value, false, false);
-                            item = Connect.olNS.GetItemFromID(entry, store);
-                            found = item != null;
-                        }
-                        catch (Exception)
-                        {
-                            item = null;
-                        }
-                        finally
-                        {
-                            Connect.olNS.Logoff();
-                        }
+                        // Each lookup logs on and always logs off in the finally, even when
+                        // GetItemFromID throws for a stale mapping.
+                        Connect.olNS.Logon(Missing.Value, Missing.Value, false, false);
+                        item = Connect.olNS.GetItemFromID(entry, store);
+                        found = item != null;
                     }
-                    else
+                    catch (Exception)
                     {
-                        // Item doesn't exist in database, so treat this as a failure
                         item = null;
                     }
-                }
-                catch (Exception)
-                {
-                    item = null;
-                    found = false;
-                }
-                finally
-                {
-                    if (r != null)
+                    finally
                     {
-                        r.Close();
-                        r = null;
+                        Connect.olNS.Logoff();
                     }
-                    st.Dispose(); st = null;
                 }
+                else
+                {
+                    // Item doesn't exist in database, so treat this as a failure
+                    item = null;
+                }
+            }
+            catch (Exception)
+            {
+                item = null;
+                found = false;
+            }
+            finally
+            {
+                if (r != null)
+                {
+                    r.Close();
+                    r = null;
+                }
+                st.Dispose(); st = null;
             }
 
             UnlockDatabase();
@@ -871,7 +867,7 @@ namespace Galvotro
             }
             catch (Exception e)
             {
-                Connect.logMessage("ItemDatabase.RemapItemToId: " + e.ToString());
+                Connect.logMessage("ItemDatabase.RemapItemWithGuid: " + e.ToString());
             }
             finally
             {
@@ -1101,16 +1097,16 @@ namespace Galvotro
             DeleteDolinkAssociation(GetGuidWithoutUpdating(item));
         }
 
-        public void DeleteDolinkAssociation(String item)
+        public void DeleteDolinkAssociation(String guid)
         {
-            if (item != null)
+            if (guid != null)
             {
-                ArrayList items = LocateAllItemsFromGuid(item, "dolink");
+                ArrayList items = LocateAllItemsFromGuid(guid, "dolink");
                 if (items != null)
                 {
-                    foreach (String aitem in items)
+                    foreach (String linkedGuid in items)
                     {
-                        DeleteItemAssociation(item,aitem,"dolink");
+                        DeleteItemAssociation(guid,linkedGuid,"dolink");
                     }
                 }
             }
@@ -1223,7 +1219,7 @@ namespace Galvotro
                 catch (Exception e)
                 {
                     guids = null;
-                    Connect.logMessage("ItemDatabase.LocateAllItemsFromItem: " + e.ToString());
+                    Connect.logMessage("ItemDatabase.LocateAllItemsFromGuid: " + e.ToString());
                }
                finally
                {
@@ -1513,7 +1509,7 @@ namespace Galvotro
 
             bool goodwork = false;
 
-            Connect.logMessage("DeleteProperty() calling GetGuid()");
+            Connect.logMessage("DeleteAllPropertiesNamed()");
 
             OdbcCommand st = dbConn.CreateCommand();
 
@@ -1870,7 +1866,7 @@ namespace Galvotro
             return retval;
         }
 
-        // Take two routines for munging the Outlook task status between the .ods format and the Outlook format,
+        // Take two routines for munging the Outlook task status between the database format and the Outlook format,
         // and add some feature to allow the calling routines to get/set the appropriate datastore item
         // representing the item
         public static string TaskStatusFromTask(OlTaskStatus status)
@@ -1984,11 +1980,11 @@ namespace Galvotro
             return retstr;
         }
 
-        public static OlImportance TaskPriorityToTask(string status)
+        public static OlImportance TaskPriorityToTask(string priority)
         {
             OlImportance retval;
 
-            switch (status)
+            switch (priority)
             {
                 case "High":
                     retval = OlImportance.olImportanceHigh;
@@ -2016,7 +2012,7 @@ namespace Galvotro
                 safeItem.Item = item;
                 retstr = safeItem.SenderName;
                 safeItem.Item = null;
-                Connect.ReleaseComObject(safeItem, "SaveMailItem");
+                Connect.ReleaseComObject(safeItem, "SafeMailItem");
             }
 
             return retstr;
@@ -2032,7 +2028,7 @@ namespace Galvotro
                 safeItem.Item = item;
                 retstr = safeItem.To;
                 safeItem.Item = null;
-                Connect.ReleaseComObject(safeItem, "SaveMailItem");
+                Connect.ReleaseComObject(safeItem, "SafeMailItem");
             }
 
             return retstr;
@@ -2227,7 +2223,7 @@ namespace Galvotro
         }
 
         /// <summary>
-        /// Boolean property to determine whether underlying Item has been deleted (in the .ods file, not necessarily in Outlook)
+        /// Boolean property to determine whether underlying Item has been deleted (in the database, not necessarily in Outlook)
         /// </summary>
         /// <param name="item"></param>
         /// <returns></returns>
@@ -2773,9 +2769,8 @@ namespace Galvotro
         {
             int times = 30;
 
-            while (((times) != 0) && (m_pendingMapThread != null))
+            while (times != 0 && (m_pendingMapThread != null))
             {
-                bool take_a_break = false;
                 System.Threading.Thread.Sleep(5000);
                 if (m_pendingMapThread == null)
                     break;
@@ -2810,14 +2805,7 @@ namespace Galvotro
                     }
                 }
 
-                if (take_a_break)
-                {
-                    times = 30;
-                }
-                else
-                {
-                    times--;
-                }
+                times--;
             }
 
             // Cleared on exit so StartPendingUpdateThread can start a fresh poller later.
@@ -2964,8 +2952,6 @@ namespace Galvotro
             private bool bVacuumReset = false;
             private bool m_bCancelVacuum = false;
 
-            private int m_LastHour = 9999;
-
 
             public BackgroundVacuum(ItemDatabase db)
             {
@@ -3089,7 +3075,7 @@ namespace Galvotro
                     }
                     catch (Exception)
                     {
-                        Connect.logMessage("BackgroundVacuum.ProcessOneItem() no associated item for this item, adding to dead items " + record.m_GUID);
+                        Connect.logMessage("BackgroundVacuum.CheckExistenceOfOneItem() no associated item for this item, adding to dead items " + record.m_GUID);
                         m_RecordIds.Add(record.m_GUID);
                     }
                     finally
@@ -3100,7 +3086,7 @@ namespace Galvotro
 
                 // Returns whether records remain, so callers loop until it reports false. The last
                 // record is checked in the call that returns false.
-                return !(m_ItemRecords.Count == 0);
+                return m_ItemRecords.Count != 0;
             }
 
             /// <summary>
@@ -3119,7 +3105,7 @@ namespace Galvotro
                 m_db.RemoveRecordsByIds(guids);
                 guids.Clear();
 
-                return (!(m_RecordIds.Count == 0));
+                return m_RecordIds.Count != 0;
             }
 
             private void ReadGuidsFromAssociations()
@@ -3176,7 +3162,7 @@ namespace Galvotro
                 }
                 catch (Exception)
                 {
-                    Connect.logMessage("BackgroundVacuum.ReadGuidsFromProperties() no guids in association");
+                    Connect.logMessage("BackgroundVacuum.ReadGuidsFromProperties() no guids in properties");
                 }
                 finally
                 {
@@ -3235,7 +3221,7 @@ namespace Galvotro
                     m_RecordIds.Add(guid);
                 }
 
-                return (!(m_GuidList.Count == 0));
+                return m_GuidList.Count != 0;
             }
 
             private void RunVacuum()
@@ -3524,7 +3510,7 @@ namespace Galvotro
                     if (val != null)
                     {
                         int value = (int)val;
-                        return !(value == 0);
+                        return value != 0;
                     }
                 }
                 catch (Exception)
