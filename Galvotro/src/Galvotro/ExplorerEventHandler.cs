@@ -145,7 +145,7 @@ namespace Galvotro
 						commandBarHandler.AddButton("New Post", "NewPost"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(newPostInFolder_Click));
 						commandBarHandler.AddButton("Mail in Folder", "MailInFolder"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(mailInFolderButton_Click));
 						commandBarHandler.AddButton("View Post", "ViewPost"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(viewPostButton_Click));
-						// Not "LinkTask": that tag would hold "Task"+guid, which SetTaskStatus looks for.
+						// "TaskLink", not "Task": "Task"+guid is the Do Task button's tag, which SetTaskStatus looks for.
 						commandBarHandler.AddButton("Link Task", "TaskLink"+guid, oi.TaskFaceID, new _CommandBarButtonEvents_ClickEventHandler(taskLinkButton_Click));
 						commandBarHandler.AddButton("Galvotro", "Galvotro"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(galvotroButton_Click));
 						commandBarHandler.AddButton("Mailstream", "Mailstream"+guid, 0, new _CommandBarButtonEvents_ClickEventHandler(mailstreamButton_Click));
@@ -207,16 +207,16 @@ namespace Galvotro
 				else 
 				{
 					object item = Connect.db.LocateItemFromItem(explorer.Selection[1]);
-					MAPIFolder prop = Connect.db.GetParentFolderPropertyOf(item);
+					MAPIFolder parentFolder = Connect.db.GetParentFolderPropertyOf(item);
 					// With no stored parent-folder property, the item is marked changed and saved
 					// so that it gets a parent folder before the explorer navigates.
-					if (prop == null)
+					if (parentFolder == null)
 					{
 						GalvotroToolbar.Changed(item);
 						ItemDatabase.SaveOutlookItem(item);
-						prop = ItemDatabase.GetParentFolderOf(item);
+						parentFolder = ItemDatabase.GetParentFolderOf(item);
 					}
-					explorer.CurrentFolder = prop;
+					explorer.CurrentFolder = parentFolder;
 					explorer.Display();
 				}
 			}
@@ -248,18 +248,14 @@ namespace Galvotro
 		
 		private void imButton_Click(CommandBarButton button, ref bool cancel)
 		{
-			String readConversation = "";
-
-			readConversation = CaptureImConversation.Read();
+			String readConversation = CaptureImConversation.Read();
 
 			if(readConversation != null && readConversation != "") {
 				// String.Replace returns a new string and the result is discarded here. Splitting
 				// on "\n" still works because any "\r" characters stay attached to the end of each
 				// line.
 				readConversation.Replace("\r\n", "\n");
-				string splitter = "\n" ;
-				char[] cSplitter = splitter.ToCharArray() ;
-				String [] conv = readConversation.Split(cSplitter) ;
+				String [] conv = readConversation.Split('\n') ;
 
 				MAPIFolder folder = explorer.CurrentFolder;
 				PostItem item = (PostItem)folder.Items.Add(OlItemType.olPostItem);
@@ -397,7 +393,7 @@ namespace Galvotro
 			}
 			catch (System.Exception e)
 			{
-				Connect.logMessage("Connect.viewPostButton_Click: "+e);
+				Connect.logMessage("ExplorerEventHandler.taskLinkButton_Click: "+e);
 			}
 		}
 
@@ -426,7 +422,6 @@ namespace Galvotro
 						// folder that actually contains the source item.
 						if(folderPath.IndexOf("search folders") >= 0) { //search folder... need initial folder
 							tempFolder = ItemDatabase.GetParentFolderOf(item);
-							folderPath = tempFolder.FullFolderPath;
 						}
 						poster = (PostItem)tempFolder.Items.Add(OlItemType.olPostItem);
 						if (item is PostItem) {
@@ -465,22 +460,21 @@ namespace Galvotro
 						tempFolder = ItemDatabase.GetParentFolderOf(item);
 					}
 					if (item != null) {
-						MailItem poster = null;
+						MailItem mail = null;
 						string folderPath = tempFolder.FullFolderPath;
 						folderPath = folderPath.ToLower() ;
 						if(folderPath.IndexOf("search folders") >= 0) { //search folder... need initial folder
 							tempFolder = ItemDatabase.GetParentFolderOf(item);
-							folderPath = tempFolder.FullFolderPath;
 						}
-						poster = (MailItem)tempFolder.Items.Add(OlItemType.olMailItem);
+						mail = (MailItem)tempFolder.Items.Add(OlItemType.olMailItem);
 						if (item is PostItem) {
-							poster.Subject = ItemDatabase.TrimSubject((item as PostItem).Subject);
+							mail.Subject = ItemDatabase.TrimSubject((item as PostItem).Subject);
 						}
 						else {
-							poster.Subject = ItemDatabase.TrimSubject((item as MailItem).Subject);
+							mail.Subject = ItemDatabase.TrimSubject((item as MailItem).Subject);
 						}
-						poster.SaveSentMessageFolder = tempFolder;
-						poster.Display(false);
+						mail.SaveSentMessageFolder = tempFolder;
+						mail.Display(false);
 					}
 				}
 			}
@@ -615,13 +609,13 @@ namespace Galvotro
 
 					//create association between item and task
 					Connect.logMessage("DoTask() calling db.GetGuid() for doObject and task");
-					String itemguid2 = Connect.db.GetGuid(dolink);
+					String dolinkGuid = Connect.db.GetGuid(dolink);
 					String taskguid = Connect.db.GetGuid(task);
 					// Existing dolinks on both the new item and the task are removed first, so
 					// each task ends with exactly one dolink to the item just created.
-					Connect.db.DeleteDolinkAssociation(itemguid2);
+					Connect.db.DeleteDolinkAssociation(dolinkGuid);
 					Connect.db.DeleteDolinkAssociation(taskguid);
-					Connect.db.AddItemAssociation(itemguid2, taskguid, "dolink");
+					Connect.db.AddItemAssociation(dolinkGuid, taskguid, "dolink");
 					if (dolink is MailItem) {
 						(dolink as MailItem).Display(false);
 					}
@@ -780,23 +774,23 @@ namespace Galvotro
 				return;
 			// Button tags are suffixed with this explorer's guid, which keeps buttons apart across
 			// several open explorers.
-			CommandBarButton btBt = commandBarHandler.FindControl(MsoControlType.msoControlButton, "Task"+guid) as CommandBarButton;
-			if (btBt == null)
+			CommandBarButton taskButton = commandBarHandler.FindControl(MsoControlType.msoControlButton, "Task"+guid) as CommandBarButton;
+			if (taskButton == null)
 			{
 				return;
 			}
 			switch (taskStatus)
 			{
 				case OlTaskStatus.olTaskComplete:
-					btBt.FaceId = Connect.faceForComplete; break;
+					taskButton.FaceId = Connect.faceForComplete; break;
 				case OlTaskStatus.olTaskDeferred:
-					btBt.FaceId = Connect.faceForDeferred; break;
+					taskButton.FaceId = Connect.faceForDeferred; break;
 				case OlTaskStatus.olTaskInProgress:
-					btBt.FaceId = Connect.faceForInProgress; break;
+					taskButton.FaceId = Connect.faceForInProgress; break;
 				case OlTaskStatus.olTaskNotStarted:
-					btBt.FaceId = Connect.faceForNotStarted; break;
+					taskButton.FaceId = Connect.faceForNotStarted; break;
 				case OlTaskStatus.olTaskWaiting:
-					btBt.FaceId = Connect.faceForWaiting; break;
+					taskButton.FaceId = Connect.faceForWaiting; break;
 				default:
 					break;
 			}

@@ -43,7 +43,7 @@ namespace Galvotro
         /// Number of outstanding Addref calls. The handler is disposed when Release brings this
         /// back to zero.
         /// </summary>
-        private int refcount;     // how many items are we handling in?
+        private int refcount;     // outstanding Addref calls
         private static SortedList globalItemList = null;    // key = Outlook item, content = our local ItemEventHandler for that item
         private static Mutex globalItemListLock = null;     // we have to synchronize access to the global list, one thread at a time
         private static ItemComparer globalItemComparer = null; // keep this cached

@@ -69,7 +69,7 @@ namespace Galvotro
 			set {
 				isDirty = value;
 				// The site is only known after Load; earlier changes just set the flag.
-				if ((value == true) && (ppSite != null))
+				if (value && (ppSite != null))
 					ppSite.OnStatusChange();
 			}
 		}
