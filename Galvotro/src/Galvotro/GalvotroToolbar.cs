@@ -107,11 +107,10 @@ namespace Galvotro {
 
 			// One GUID is shared by all sub-toolbars of this window, which ties them to this one
 			// inspector instance.
-			Guid g = System.Guid.NewGuid( );
-			string instanceGuid = g.ToString( );
+			string instanceGuid = System.Guid.NewGuid( ).ToString( );
 			
 			// A toolbar for a PostItem
-			if ((inspector.CurrentItem is Outlook.PostItem)) {
+			if (inspector.CurrentItem is Outlook.PostItem) {
 				Connect.logMessage("Factory: creating GalvotroToolbar for PostItem");
 				galvotroToolbar = new GalvotroToolbar( );
 				// Posts get both the post type and the post task toolbars, mail gets only the task
@@ -122,15 +121,15 @@ namespace Galvotro {
 				Connect.logMessage("Factory: GalvotroToolbar is created");
 			}
 				// A toolbar for a MailItem
-			else if ((inspector.CurrentItem is Outlook.MailItem)) {
+			else if (inspector.CurrentItem is Outlook.MailItem) {
 				galvotroToolbar = new GalvotroToolbar( );
 				galvotroToolbar.postTaskToolbar = new PostTaskToolbar( instanceGuid );
 			}
 				// No toolbar for an AppointmentItem
-			else if ((inspector.CurrentItem is Outlook.AppointmentItem)) {
+			else if (inspector.CurrentItem is Outlook.AppointmentItem) {
 			}
 				// A toolbar for a TaskItem
-			else if ((inspector.CurrentItem is Outlook.TaskItem)) {
+			else if (inspector.CurrentItem is Outlook.TaskItem) {
 				galvotroToolbar = new GalvotroToolbar( );
 				galvotroToolbar.taskToolbar = new TaskToolbar( instanceGuid );
 			}
@@ -414,13 +413,11 @@ namespace Galvotro {
 		/// </summary>
 		/// <returns>The user's answer</returns>
 		private DialogResult AskIfSaveChanges( ) {
-				DialogResult res = MessageBox.Show(
+			return MessageBox.Show(
 					"Do you want to save changes?",
 					"Galvotro",
 					MessageBoxButtons.YesNoCancel,
 					MessageBoxIcon.Warning);
-
-			return res;
 		}
 
 		/// <summary>
@@ -699,8 +696,8 @@ namespace Galvotro {
 					// If enumeration throws partway through, the GUIDs collected up to that point
 					// are still returned.
 					try {
-						foreach (Outlook.Link i in (item as Outlook.PostItem).Links) {
-							Outlook.ContactItem ci = i.Item as Outlook.ContactItem;
+						foreach (Outlook.Link link in (item as Outlook.PostItem).Links) {
+							Outlook.ContactItem ci = link.Item as Outlook.ContactItem;
 							if (ci != null) {
 								res.Add( Connect.db.GetGuid( ci ) );
 							}
@@ -715,8 +712,8 @@ namespace Galvotro {
 					res = new ArrayList( );
 					Connect.logMessage( "GetContactLinks: count = " + (item as Outlook.TaskItem).Links.Count );
 					try {
-						foreach (Outlook.Link i in (item as Outlook.TaskItem).Links) {
-							Outlook.ContactItem ci = i.Item as Outlook.ContactItem;
+						foreach (Outlook.Link link in (item as Outlook.TaskItem).Links) {
+							Outlook.ContactItem ci = link.Item as Outlook.ContactItem;
 							if (ci != null) {
 								res.Add( Connect.db.GetGuid( ci ) );
 							}

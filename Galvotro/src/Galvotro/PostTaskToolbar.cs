@@ -101,7 +101,7 @@ namespace Galvotro
                 TimeSpan difference = date.Date - today;
                 // Days counts calendar days, so any time today, earlier or later, gives 0 and
                 // reads "Today", and any time yesterday gives -1.
-                int days = (int) difference.Days;
+                int days = difference.Days;
                 // Only today and the six days after it get a word. Past dates and dates 7 or more
                 // days ahead fall back to the short date string, which ToDate parses back because
                 // it starts with a digit.
@@ -270,21 +270,21 @@ namespace Galvotro
             {
                 try
                 {
-                    object espawnItem = Parent.GetItem();
+                    object sourceItem = Parent.GetItem();
                     // Prefers the folder stored as a property on the item and falls back to the
                     // item's actual folder. When neither is found, nothing is created.
-                    Outlook.MAPIFolder parent = Connect.db.GetParentFolderPropertyOf(espawnItem);
-                    if (parent == null)
-                        parent = ItemDatabase.GetParentFolderOf(espawnItem);
-                    if (parent != null)
+                    Outlook.MAPIFolder folder = Connect.db.GetParentFolderPropertyOf(sourceItem);
+                    if (folder == null)
+                        folder = ItemDatabase.GetParentFolderOf(sourceItem);
+                    if (folder != null)
                     {
                         // Creates the new post in the same folder as the source item, with its
                         // trimmed subject, so it joins the same thread.
-                        Outlook.PostItem messageToOpen = parent.Items.Add(Outlook.OlItemType.olPostItem) as Outlook.PostItem;
-                        if (espawnItem is Outlook.PostItem)
-                            messageToOpen.Subject = ItemDatabase.TrimSubject((espawnItem as Outlook.PostItem).Subject);
+                        Outlook.PostItem messageToOpen = folder.Items.Add(Outlook.OlItemType.olPostItem) as Outlook.PostItem;
+                        if (sourceItem is Outlook.PostItem)
+                            messageToOpen.Subject = ItemDatabase.TrimSubject((sourceItem as Outlook.PostItem).Subject);
                         else
-                            messageToOpen.Subject = ItemDatabase.TrimSubject((espawnItem as Outlook.MailItem).Subject);
+                            messageToOpen.Subject = ItemDatabase.TrimSubject((sourceItem as Outlook.MailItem).Subject);
 
                         messageToOpen.Display(false);
                     }
@@ -302,21 +302,21 @@ namespace Galvotro
             {
                 try
                 {
-                    object espawnItem = Parent.GetItem();
-                    Outlook.MAPIFolder parent = Connect.db.GetParentFolderPropertyOf(espawnItem);
-                    if (parent == null)
-                        parent = ItemDatabase.GetParentFolderOf(espawnItem);
-                    if (parent != null)
+                    object sourceItem = Parent.GetItem();
+                    Outlook.MAPIFolder folder = Connect.db.GetParentFolderPropertyOf(sourceItem);
+                    if (folder == null)
+                        folder = ItemDatabase.GetParentFolderOf(sourceItem);
+                    if (folder != null)
                     {
-                        Outlook.MailItem messageToOpen = parent.Items.Add(Outlook.OlItemType.olMailItem) as Outlook.MailItem;
-                        if (espawnItem is Outlook.PostItem)
-                            messageToOpen.Subject = ItemDatabase.TrimSubject((espawnItem as Outlook.PostItem).Subject);
+                        Outlook.MailItem messageToOpen = folder.Items.Add(Outlook.OlItemType.olMailItem) as Outlook.MailItem;
+                        if (sourceItem is Outlook.PostItem)
+                            messageToOpen.Subject = ItemDatabase.TrimSubject((sourceItem as Outlook.PostItem).Subject);
                         else
-                            messageToOpen.Subject = ItemDatabase.TrimSubject((espawnItem as Outlook.MailItem).Subject);
+                            messageToOpen.Subject = ItemDatabase.TrimSubject((sourceItem as Outlook.MailItem).Subject);
 
                         // Saves the sent copy into the thread's folder so the mail stays with the
                         // discussion.
-                        messageToOpen.SaveSentMessageFolder = parent;
+                        messageToOpen.SaveSentMessageFolder = folder;
 
                         messageToOpen.Display(false);
                     }

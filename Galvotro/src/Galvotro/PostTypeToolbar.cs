@@ -129,9 +129,9 @@ namespace Galvotro
 			// Compares against the last seen index and then moves the baseline. A second call with
 			// no new selection returns false. If the dropdown is not found, t is null and this
 			// throws.
-			bool p = !(oldPostTypeIndex == t.ListIndex);
+			bool changed = oldPostTypeIndex != t.ListIndex;
 			oldPostTypeIndex = t.ListIndex;
-			return p;
+			return changed;
 		}
 		
 		public ArrayList Contacts

@@ -30,10 +30,8 @@ namespace Galvotro {
 			Connect.logMessage("+++ToolbarWrapper.Delete() entry");
 			
 			// Only drops the references; the COM objects themselves are not released here.
-			if (inspector != null)
-				inspector = null;
-			if (parent != null)
-				parent = null;
+			inspector = null;
+			parent = null;
 
 			localProperties = null;
 
